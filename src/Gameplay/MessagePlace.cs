@@ -1,0 +1,7 @@
+namespace BattleArena.Gameplay
+{
+    /// <summary>
+    /// Where arena messages are shown.
+    /// </summary>
+    public enum MessagePlace { Center, TopLeft, Off }
+}

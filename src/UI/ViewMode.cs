@@ -1,0 +1,7 @@
+namespace BattleArena.UI
+{
+    /// <summary>
+    /// Camera view choices.
+    /// </summary>
+    public enum ViewMode { Overview, Follow, Eyes }
+}
