@@ -130,7 +130,7 @@ namespace BattleArena.Core
                     // get "_material" added. With nameOf, every material, the first included, is
                     // named by it.
                     c.Prefab = nameOf != null ? nameOf(m) : (i == 0 ? b.Prefab : b.Prefab + "_" + m);
-                    c.Tab = furnishing ? PieceTab.Furnishing : (IsStone(m) ? PieceTab.Stone : PieceTab.Wood);
+                    c.Tab = furnishing ? PieceTab.Arena : (IsStone(m) ? PieceTab.Stone : PieceTab.Timber);
                     All.Add(c);
                 }
             }
