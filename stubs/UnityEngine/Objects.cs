@@ -304,7 +304,7 @@ namespace UnityEngine
         static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
             foreach (var f in FieldsOf(from.GetType()))
-                if (f.IsPublic || f.DeclaringType.Assembly == typeof(Cloner).Assembly || f.IsDefined(typeof(SerializeField)))
+                if (f.IsPublic || f.IsDefined(typeof(SerializeField)))
                     f.SetValue(to, Copy(f.GetValue(from), map));
         }
 

@@ -21,7 +21,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0, Return = 13, Escape = 27, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51,
-        A = 97, D = 100, K = 107, KeypadEnter = 271, RightArrow = 275, LeftArrow = 276,
+        A = 97, D = 100, E = 101, K = 107, JoystickButton1 = 331, KeypadEnter = 271, RightArrow = 275, LeftArrow = 276,
     }
 
     public struct LayerMask
