@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
@@ -60,7 +61,7 @@ namespace BattleArena.Gameplay
 
             var me = __instance.GetComponent<Character>();
             var mine = Arena.Of(me);
-            if (mine.What == Standing.None) return true;
+            if (mine.What == Standing.Free) return true;
 
             try
             {

@@ -157,9 +157,9 @@ namespace BattleArena.Gameplay
             // is never a zero vector.
             hit.m_dir = dir.sqrMagnitude > 1e-4f ? dir.normalized : transform.forward;
             hit.m_point = t.GetCenterPoint() - hit.m_dir * t.GetRadius() * .8f;
-            // Bash pushes 25 and doubles stagger, Kick pushes 18, every other blow pushes 6.
-            hit.m_pushForce = p.Blow == Blow.Bash ? 25f : p.Blow == Blow.Kick ? 18f : 6f;
-            hit.m_staggerMultiplier = p.Blow == Blow.Bash ? 2f : 1f;
+            // Ram pushes 25 and doubles stagger, Kick pushes 18, every other blow pushes 6.
+            hit.m_pushForce = p.Blow == Blow.Ram ? 25f : p.Blow == Blow.Kick ? 18f : 6f;
+            hit.m_staggerMultiplier = p.Blow == Blow.Ram ? 2f : 1f;
             hit.m_dodgeable = true;
             hit.m_blockable = true;
             hit.m_hitType = HitData.HitType.EnemyHit;
@@ -251,7 +251,7 @@ namespace BattleArena.Gameplay
             if (zdo.GetInt(Keys.Down, 0) == d.RoundKey) return;
             zdo.Set(Keys.Down, d.RoundKey);
             BattleArenaPlugin.Log.LogInfo(ViewPatches.Plain(Character) + " falls (" + why + ").");
-            FightNews.Tell(Character, d, why == "to the death" ? Fall.Slain : Fall.Down);
+            FightNews.Tell(Character, d, why == "to the death" ? Fall.Killed : Fall.Down);
             // Only a fall that is not to the death credits the foe.
             if (why != "to the death") CreditFoe(d);
         }

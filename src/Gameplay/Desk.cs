@@ -741,7 +741,7 @@ namespace BattleArena.Gameplay
                     .Where(c => c != null && b.Contains(c.transform.position)).Select(ViewPatches.Plain).ToList();
                 Announcement.Send(this, "ba_ann_crowded", string.Join(", ", names.Take(3)) + (names.Count > 3 ? " …" : ""), names.Count.ToString());
             }
-            if (mode == Mode.Idle)
+            if (mode == Mode.None)
             {
                 Message(sender, mine.Count < 2 ? "ba_msg_toofew" : "ba_msg_oneside");
                 if (sender == 0L) Announcement.Send(this, mine.Count < 2 ? "ba_msg_toofew" : "ba_msg_oneside", "", "");
@@ -1121,7 +1121,7 @@ namespace BattleArena.Gameplay
             if (!Banners.Any()) return Lang.T("ba_status_nobanner");
             var line = LineUpNow();
             var banner = line.Crowded.Count > 0 ? "\n<color=#e08060>" + Lang.T("ba_status_crowded", line.Crowded.Count) + "</color>" : "";
-            if (line.Mode == Mode.Idle) return Lang.T("ba_status_idle", Banners.Count(), line.Entrants.Count) + banner;
+            if (line.Mode == Mode.None) return Lang.T("ba_status_idle", Banners.Count(), line.Entrants.Count) + banner;
             var sides = line.SideOf.Values.Distinct().Count();
             return Lang.T("ba_status_ready", ModeName(line.Mode), sides, line.Entrants.Count) + banner;
         }

@@ -82,8 +82,8 @@ namespace BattleArena.Gameplay
         }
 
         /// <summary>
-        /// Whether the gate is meant to be up: shut in the countdown, open while a fight is
-        /// on unless its chamber is shut, and otherwise as the referee has set it by hand.
+        /// Whether the gate is meant to be up: shut in the countdown, open in a fight and its result
+        /// unless its chamber is shut, and otherwise as the referee has set it by hand.
         /// </summary>
         public bool ShouldOpen
         {
@@ -94,8 +94,8 @@ namespace BattleArena.Gameplay
                 switch (d.Phase)
                 {
                     case Phase.Countdown: return false;
-                    case Phase.Fighting:
-                    case Phase.BetweenRounds:
+                    case Phase.Fight:
+                    case Phase.Result:
                     {
                         var room = Room;
                         // With no chamber, a fight simply opens the gate, and a chamber shut on
@@ -117,7 +117,7 @@ namespace BattleArena.Gameplay
             float target = ShouldOpen ? 1f : 0f;
             // A full swing takes 4 s for a grid and 3 s for wings, e.g. a grid moves 0.25 of the
             // way per second.
-            float speed = 1f / (Info.Style == GateStyle.Grid ? GridSeconds : WingSeconds);
+            float speed = 1f / (Info.Style == GateStyle.Portcullis ? GridSeconds : WingSeconds);
             float before = _open;
             _open = Mathf.MoveTowards(_open, target, speed * Time.deltaTime);
             bool moving = _open != before;

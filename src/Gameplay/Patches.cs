@@ -36,9 +36,9 @@ public static class Patches
         // Only the owner of the network view drives the AI; on other clients the original runs
         // untouched.
         if (me == null || ai.m_nview == null || !ai.m_nview.IsValid() || !ai.m_nview.IsOwner()) return true;
-        // Standing None only looks up an existing contender, so bystanders are never given one;
+        // Standing Free only looks up an existing contender, so bystanders are never given one;
         // anyone in an arena is given one if they lack it.
-        Contender c = Arena.Of(me).What == Standing.None ? Contender.For(me) : Contender.Ensure(me);
+        Contender c = Arena.Of(me).What == Standing.Free ? Contender.For(me) : Contender.Ensure(me);
         if (c == null || c.ForeignBrain) return true;                                // the host's PVE AI keeps a loaded wilderness monster
         try
         {
@@ -60,7 +60,7 @@ public static class Patches
     {
         if (Desk.All.Count == 0 && Banner.All.Count == 0) return true;
         Status s = Arena.Of(__instance.m_character);
-        if (s.What == Standing.None) return true;                                    // not a competitor: the world's own rule
+        if (s.What == Standing.Free) return true;                                    // not a competitor: the world's own rule
         // Only a fighting contender gets a target; down, returning or calm ones are given none, so
         // they stop attacking.
         __result = s.What == Standing.Fighting ? Arena.NearestFoe(__instance.m_character) : null;
@@ -73,7 +73,7 @@ public static class Patches
         if (Desk.All.Count == 0 && Banner.All.Count == 0) return;
         if (a == null || b == null || a == b) return;
         Status sa = Arena.Of(a), sb = Arena.Of(b);
-        if (sa.What == Standing.None && sb.What == Standing.None) return;            // two by-standers: leave it alone
+        if (sa.What == Standing.Free && sb.What == Standing.Free) return;            // two by-standers: leave it alone
         // Once either side is fighting, the arena alone decides; otherwise a competitor and anyone
         // else count as not enemies.
         if (sa.What == Standing.Fighting || sb.What == Standing.Fighting) __result = Arena.Foes(sa, sb);
@@ -172,7 +172,7 @@ public static class Patches
         Character atk = hit.GetAttacker();
         if (atk == null) return true;
         Status s = Arena.Of(atk);
-        if (s.What == Standing.None || s.Desk == null) return true;
+        if (s.What == Standing.Free || s.Desk == null) return true;
         // Building damage by a competitor is blocked within the link range plus ten metres of its
         // desk.
         return Vector3.Distance(s.Desk.transform.position, __instance.transform.position) > Cfg.LinkRange.Value + 10f;

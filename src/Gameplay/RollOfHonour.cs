@@ -44,8 +44,8 @@ namespace BattleArena.Gameplay
             if (f.Length < 4) return entry;
             string what = f[1];
             string res;
-            if (what == ((int)Standing.Draw).ToString()) res = Lang.T("ba_board_draw");
-            else if (what == ((int)Standing.Aborted).ToString()) res = Lang.T("ba_board_aborted");
+            if (what == Outcome.Draw.ToString()) res = Lang.T("ba_board_draw");
+            else if (what == Desk.Aborted.ToString()) res = Lang.T("ba_board_aborted");
             else if (what.StartsWith("c:") && int.TryParse(what.Substring(2), out int c) && c >= 0 && c < 8)
                 res = Lang.T("ba_result_win", "<color=" + Desk.Hex(c) + ">" + Lang.T("ba_color_" + Desk.ColorKeys[c]) + "</color>");
             else res = Lang.T("ba_result_win", what);

@@ -238,7 +238,7 @@ namespace BattleArena.UI
             if (!DeskOk || _desk.Phase == Phase.Idle) return;
             // The desk is kept before Close clears _desk, since the spectator still needs it.
             var d = _desk; Close();
-            Spectator.Start(d);
+            Spectator.Start(d, ViewMode.Overview);
         }
 
         private void ToggleGates()
@@ -357,7 +357,7 @@ namespace BattleArena.UI
             // teams.
             var chambers = banners.Count(b => b.Lone);
             if (chambers > 0) parts.Add(Lang.T("ba_ui_chambers", line.Entrants.Count(e => e.Alone), chambers));
-            var mode = line.Mode == ModeChoice.None ? Lang.T("ba_ui_nofight") : _desk.ModeName(line.Mode);
+            var mode = line.Mode == Mode.None ? Lang.T("ba_ui_nofight") : _desk.ModeName(line.Mode);
             if (line.Crowded.Count > 0) mode += "  ·  <color=#e08060>" + Lang.T("ba_status_crowded", line.Crowded.Count) + "</color>";
             return string.Join("  ·  ", parts) + "\n" + mode;
         }

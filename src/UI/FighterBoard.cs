@@ -124,13 +124,13 @@ public class FighterBoard : MonoBehaviour
         // This returns the first arena in Desk.All order that passes the checks, or null when none
         // does.
         foreach (var d in Desk.All)
-            if (d != null && d.Valid && d.Phase != Phase.Closed && d.LocalNear()) return d;
+            if (d != null && d.Valid && d.Phase != Phase.Idle && d.LocalNear()) return d;
         return null;
     }
 
     private void UpdateList(Desk d)
     {
-        var show = d != null && Cfg.ShowFighterList.Value && d.Phase != Phase.Closed;
+        var show = d != null && Cfg.ShowFighterList.Value && d.Phase != Phase.Idle;
         if (!show)
         {
             if (_root != null && _root.activeSelf) _root.SetActive(false);

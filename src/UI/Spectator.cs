@@ -110,7 +110,7 @@ public class Spectator : MonoBehaviour
     public static Desk Watchable()
     {
         foreach (var d in Desk.All)
-            if (d != null && d.Valid && d.Phase != Phase.Closed && d.LocalNear()) return d;
+            if (d != null && d.Valid && d.Phase != Phase.Idle && d.LocalNear()) return d;
         return null;
     }
 
@@ -219,7 +219,7 @@ public class Spectator : MonoBehaviour
         }
 
         // Watching: stop when the arena closes, or when a fallen watcher is up again and the fight is over.
-        if (_desk == null || !_desk.Valid || _desk.Phase == Phase.Closed
+        if (_desk == null || !_desk.Valid || _desk.Phase == Phase.Idle
             || (_auto && player != null && Arena.Of(player).What != Standing.Down && _desk.Phase != Phase.Fight))
         { Stop(); return; }
 

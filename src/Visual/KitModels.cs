@@ -67,7 +67,7 @@ internal static class KitModels
         float step = 22.5f / slices;
         // A slice is skipped when its centre on the arc lies within gapHalf of the ring's local
         // x=0 line; gapHalf of 0 never skips anything, so a plain wall is always solid.
-        bool Skip(int i) { float deg = -(slices - 1) / 2f * step + i * step; return gapHalf > 0 && Mathf.Abs(ArcMath.Point(ring, ring, deg).x) < gapHalf; }
+        bool Skip(int i) { float deg = -(slices - 1) / 2f * step + i * step; return gapHalf > 0 && Mathf.Abs(ArcMath.Point(ring, ring, deg).X) < gapHalf; }
         // Chord of one slice at the wall radius, plus 0.02 so neighbouring boxes overlap and leave
         // no visible seam.
         float chord = 2 * ring * Mathf.Sin(step / 2 * Mathf.Deg2Rad) + 0.02f;
@@ -131,7 +131,7 @@ internal static class KitModels
             foreach (float deg in new[] { -11.25f, 0f, 11.25f })
             {
                 // Uses the same gap test as Skip, so no post stands inside a gate opening.
-                if (gapHalf > 0 && Mathf.Abs(ArcMath.Point(ring, ring, deg).x) < gapHalf) continue;
+                if (gapHalf > 0 && Mathf.Abs(ArcMath.Point(ring, ring, deg).X) < gapHalf) continue;
                 var (pos, rot) = OnRing(ring, ring, deg, (h + 0.15f) / 2f);
                 MeshKit.Box(parts[Mats.Frame(mat)], pos, new Vector3(0.2f, h + 0.15f, 0.2f), rot, 1f);
             }

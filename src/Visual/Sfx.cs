@@ -17,12 +17,12 @@ namespace BattleArena.Visual
         private static float _groupSearch;
         private static MethodInfo _setData;
 
-        public static void Horn(Vector3 at, bool start) => Play(start ? Sound.HornStart : Sound.HornEnd, at);
+        public static void Horn(Vector3 at, bool start) => Play(start ? Sound.HornStart : Sound.HornCall, at);
 
         public static void Tick(Vector3 at) => Play(Sound.Knock, at);
 
         public static void Gate(Vector3 at, GateStyle style, bool opening) =>
-            Play(style == GateStyle.Portcullis ? Sound.GatePortcullis : Sound.GateCurtain, at);
+            Play(style == GateStyle.Portcullis ? Sound.Winch : Sound.Creak, at);
 
         private static void Init()
         {
