@@ -22,6 +22,7 @@ public static partial class GameHost
         Prefabs.Clear();
         Player.InputBlocked = 0;
         Skills.Defs.Clear();
+        BepInEx.Bootstrap.Chainloader.Reset();
         ZInput.Release();
         Application.logMessageReceived += (text, stack, type) =>
         {
@@ -37,13 +38,13 @@ public static partial class GameHost
 
         var menu = new GameObject("StartMenu");
         menu.AddComponent<FejdStartup>();
-        menu.AddComponent<Menu>();
+        menu.AddComponent<global::Menu>();
         menu.AddComponent<Chat>();
         var audio = menu.AddComponent<AudioMan>();
         audio.m_masterMixer = new AudioMixer { name = "Master" };
         audio.m_masterMixer.Groups.Add(new AudioMixerGroup { name = "SFX" });
         AudioMan.instance = audio;
-        Menu.instance = menu.GetComponent<Menu>();
+        global::Menu.instance = menu.GetComponent<global::Menu>();
         Chat.instance = menu.GetComponent<Chat>();
         var db = menu.AddComponent<ObjectDB>();
         ObjectDB.instance = db;

@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BattleArena.Tests.Jobs
+{
+    /// <summary>
+    /// The stand-in game started as the example starts it: booted at the start menu in a scratch
+    /// folder, the mod loaded through the chainloader, then into a world. Collects what the game
+    /// shows and every exception logged.
+    /// </summary>
+    public sealed class Host : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "ba-test-" + Guid.NewGuid().ToString("N"));
+        public readonly List<string> Shown = new List<string>();
+        public readonly List<string> Errors = new List<string>();
+
+        public static Host Start(bool play = true) => new Host(play);
+
+        Host(bool play)
+        {
+            Paths.ConfigPath = Path.Combine(Dir, "config");
+            Utils.SetSaveDataPath(Path.Combine(Dir, "save"));
+            MessageHud.Print = Shown.Add;
+            GameHost.Boot();
+            Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) Errors.Add(text + "\n" + stack); };
+            Chainloader.Load(new[] { typeof(Jotunn.Main), typeof(BattleArenaPlugin) });
+            Engine.Step();
+            if (play) GameHost.Play();
+        }
+
+        public static Player Me => Player.m_localPlayer;
+
+        public void Dispose()
+        {
+            Engine.Reset();
+            MessageHud.Print = Console.WriteLine;
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+            Assert.Empty(Errors);
+        }
+    }
+}
