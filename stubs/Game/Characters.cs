@@ -275,7 +275,7 @@ public sealed class Sadle : MonoBehaviour, IDoodadController
     public Character GetCharacter() => GetComponentInParent<Character>();
 }
 
-public sealed class Tameable : MonoBehaviour
+public sealed class Tameable : MonoBehaviour, Interactable
 {
     public Sadle m_saddle;
     Character _character;
@@ -287,13 +287,20 @@ public sealed class Tameable : MonoBehaviour
     public bool HaveRider() => m_saddle != null && m_saddle.HaveValidUser();
     public string GetText() => Localization.instance.Localize(_character.m_name) + (_character.IsTamed() ? " ( $hud_tame )" : "");
 
-    /// <summary>Tamed, it follows the nearest player.</summary>
-    public void Tame()
+    public void Tame() => _character.SetTamed(true);
+
+    /// <summary>A tame told to follow follows the one who told it, until told to stay.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        _character.SetTamed(true);
-        var near = Player.GetAllPlayers().OrderBy(p => Vector3.Distance(p.transform.position, transform.position)).FirstOrDefault();
-        if (near != null) _character.m_nview.GetZDO().Set(ZDOVars.s_follow, near.GetPlayerName());
+        if (hold || !_character.IsTamed() || !(user is Player p)) return false;
+        var zdo = _character.m_nview.GetZDO();
+        bool follows = zdo.GetString(ZDOVars.s_follow, "") == p.GetPlayerName();
+        zdo.Set(ZDOVars.s_follow, follows ? "" : p.GetPlayerName());
+        p.Message(MessageHud.MessageType.Center, _character.GetHoverName() + (follows ? " $hud_tamestay" : " $hud_tamefollow"));
+        return true;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     /// <summary>Follows the player its ZDO names, or nobody.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

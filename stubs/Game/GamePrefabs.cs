@@ -8,7 +8,7 @@ public static partial class GameHost
 {
     static readonly (string token, string word)[] Words =
     {
-        ("KEY_Use", "E"), ("KEY_AltPlace", "Left Shift"), ("hud_tame", "Tame"), ("piece_use", "Use"),
+        ("KEY_Use", "E"), ("KEY_AltPlace", "Left Shift"), ("hud_tame", "Tame"), ("hud_tamefollow", "follows"), ("hud_tamestay", "stays"), ("piece_use", "Use"),
         ("msg_youdied", "You died"), ("msg_respawned", "You wake up"), ("msg_skillup", "Skill improved"),
         ("piece_workbench", "Workbench"), ("piece_forge", "Forge"), ("piece_stonecutter", "Stonecutter"),
         ("piece_irongrate", "Iron gate"), ("piece_stonewall1x1", "Stone wall"), ("piece_woodbeam", "Wood beam"),
