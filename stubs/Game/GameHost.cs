@@ -36,8 +36,8 @@ public static partial class GameHost
         _library.SetActive(false);
         BuildPrefabs();
 
-        var menu = new GameObject("StartMenu");
-        menu.AddComponent<FejdStartup>();
+        new GameObject("StartMenu").AddComponent<FejdStartup>();
+        var menu = new GameObject("_GameRoot");
         menu.AddComponent<global::Menu>();
         menu.AddComponent<Chat>();
         var audio = menu.AddComponent<AudioMan>();
