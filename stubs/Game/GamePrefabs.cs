@@ -93,6 +93,10 @@ public static partial class GameHost
             drop.m_itemData.m_shared.m_itemType = type;
             drop.m_itemData.m_dropPrefab = go;
         }
+        // An arrow is shot as a missile of its own.
+        var arrow = NewPrefab("arrow_wood_projectile", typeof(ZNetView));
+        arrow.AddComponent<Projectile>();
+        Prefab("ArrowWood").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack = new Attack { m_attackAnimation = "bow_fire", m_attackProjectile = arrow };
 
         foreach (var (name, token, material, size) in new[]
         {
