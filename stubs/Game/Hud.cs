@@ -71,8 +71,9 @@ public sealed class EnemyHud : MonoBehaviour
             var c = kv.Key;
             if (c == null || c.IsDead()) { m_huds.Remove(c); continue; }
             kv.Value.m_hoverTimer += dt;
-            if (!TestShow(c, true) && kv.Value.m_hoverTimer > m_hoverShowDuration) m_huds.Remove(c);
-            else if (TestShow(c, true) && kv.Value.m_hoverTimer > m_hoverShowDuration) kv.Value.m_hoverTimer = 0f;
+            if (kv.Value.m_hoverTimer <= m_hoverShowDuration) continue;
+            if (TestShow(c, true)) kv.Value.m_hoverTimer = 0f;
+            else m_huds.Remove(c);
         }
     }
 
