@@ -114,15 +114,10 @@ public sealed class ZoneSystem : MonoBehaviour
 
     internal void Apply(TerrainOp op)
     {
+        // Each instanced op holds its own copy of the settings, so they can be kept as they are.
         var at = op.transform.position;
-        float level = GetGroundHeight(at) + op.m_settings.m_levelOffset;
-        if (op.m_settings.m_level) level = at.y + op.m_settings.m_levelOffset;
-        var copy = new TerrainOp.Settings
-        {
-            m_level = op.m_settings.m_level, m_levelRadius = op.m_settings.m_levelRadius, m_square = op.m_settings.m_square,
-            m_smooth = op.m_settings.m_smooth, m_smoothRadius = op.m_settings.m_smoothRadius, m_smoothPower = op.m_settings.m_smoothPower,
-        };
-        _ops.Add((at, copy, level));
+        float level = (op.m_settings.m_level ? at.y : GetGroundHeight(at)) + op.m_settings.m_levelOffset;
+        _ops.Add((at, op.m_settings, level));
     }
 
     public float GetGroundHeight(Vector3 p)
