@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -64,7 +65,7 @@ static class Program
             case "look": Console.WriteLine(GameHost.Look()); break;
             case "wait": GameHost.Wait(F(w[1])); break;
             case "set": Set(line.Substring(4).Trim()); break;
-            case "api": Api(w.Skip(1).ToArray()); break;
+            case "api": Api(line.Substring(4).Trim()); break;
             default: Console.WriteLine("  no such line: " + w[0]); break;
         }
     }
@@ -80,18 +81,34 @@ static class Program
         Console.WriteLine($"  {section}/{key} = {entry.GetSerializedValue()}");
     }
 
-    // Another mod calling the arena's API with the nearest desk and the local player.
-    static void Api(string[] w)
+    // Another mod calling the arena's API with the nearest desk, as the local player or, with
+    // "as TARGET" at the end, as that character; a call's last text takes the rest of the line.
+    static void Api(string rest)
     {
         var me = Player.m_localPlayer;
+        Character who = me;
+        int at = rest.LastIndexOf(" as ", StringComparison.Ordinal);
+        if (at > 0)
+        {
+            who = GameHost.Find(rest.Substring(at + 4).Trim())?.GetComponent<Character>();
+            if (who == null) { Console.WriteLine("  no character " + rest.Substring(at + 4).Trim()); return; }
+            rest = rest.Substring(0, at);
+        }
+        var w = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var desk = BattleArena.Api.ArenaApi.NearestDesk(me.transform.position);
-        var m = typeof(BattleArena.Api.ArenaApi).GetMethods().FirstOrDefault(x => x.Name == w[0] && x.GetParameters().Count(p => p.ParameterType != typeof(Component) && p.ParameterType != typeof(Character) && p.ParameterType != typeof(Vector3)) == w.Length - 1);
+        bool Given(ParameterInfo p) => p.ParameterType == typeof(Component) || p.ParameterType == typeof(Character) || p.ParameterType == typeof(Vector3);
+        var m = typeof(BattleArena.Api.ArenaApi).GetMethods().Where(x => x.Name == w[0]).FirstOrDefault(x =>
+        {
+            var typed = x.GetParameters().Where(p => !Given(p)).ToArray();
+            return typed.Length == w.Length - 1 || typed.Length > 0 && typed.Length < w.Length - 1 && typed[^1].ParameterType == typeof(string);
+        });
         if (m == null) { Console.WriteLine("  no such call: " + w[0]); return; }
         int next = 1;
         var values = m.GetParameters().Select(p =>
             p.ParameterType == typeof(Component) ? desk :
-            p.ParameterType == typeof(Character) ? me :
+            p.ParameterType == typeof(Character) ? who :
             p.ParameterType == typeof(Vector3) ? me.transform.position :
+            p.ParameterType == typeof(string) && p.Position == m.GetParameters().Length - 1 ? string.Join(" ", w.Skip(next)) :
             Convert.ChangeType(w[next++], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
         var result = m.Invoke(null, values);
         Console.WriteLine("  " + (result is System.Collections.IEnumerable list && !(result is string)

@@ -503,7 +503,9 @@ namespace BattleArena.Gameplay
         public void KnockOut(Desk d)
         {
             if (!IsOwner) return;
-            // Unlike MarkDown, this sets the down mark even if it is already set for the round.
+            // Unlike MarkDown, this sets the down mark even if it is already set for the round;
+            // the fall is told and credited once a round all the same.
+            bool told = NView.GetZDO().GetInt(Keys.Down, 0) == d.RoundKey;
             NView.GetZDO().Set(Keys.Down, d.RoundKey);
             Character.SetHealth(1f);
             // A spared body is not left to burn, freeze or choke to death.
@@ -512,6 +514,7 @@ namespace BattleArena.Gameplay
             AI?.StopMoving();
             if (Character is Player pl) pl.StartEmote("rest", false);
             ShowDown(true);
+            if (told) return;
             FightNews.Tell(Character, d, Fall.Down);
             CreditFoe(d);
             BattleArenaPlugin.Log.LogInfo(ViewPatches.Plain(Character) + " falls (spared).");

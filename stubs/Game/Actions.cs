@@ -148,11 +148,10 @@ public static partial class GameHost
         var field = UnityEngine.Object.FindObjectsByType<InputField>(FindObjectsSortMode.None).FirstOrDefault();
         if (field == null) { Say("  no text field open"); return; }
         field.text = field.characterLimit > 0 && text.Length > field.characterLimit ? text.Substring(0, field.characterLimit) : text;
-        if (field.textComponent != null) field.textComponent.text = field.text;
         Engine.Step();
     }
 
-    /// <summary>Every text on screen, and the map's pins.</summary>
+    /// <summary>Every text on screen, the rings drawn on the ground, and the map's pins.</summary>
     public static string Screen()
     {
         var sb = new StringBuilder();
@@ -161,6 +160,8 @@ public static partial class GameHost
             var s = MessageHud.Plain(t.text).Trim();
             if (s.Length > 0) sb.Append("  ").Append(s.Replace("\n", "\n  ")).Append('\n');
         }
+        foreach (var ring in UnityEngine.Object.FindObjectsByType<CircleProjector>(FindObjectsSortMode.None))
+            sb.Append(string.Format(CultureInfo.InvariantCulture, "  ring {0:0.#} m at ({1:0.0}, {2:0.0})\n", ring.m_radius, ring.transform.position.x, ring.transform.position.z));
         foreach (var pin in Minimap.instance.m_pins)
             sb.Append($"  pin {MessageHud.Plain(pin.m_name)} at ({pin.m_pos.x:0.0}, {pin.m_pos.z:0.0})\n");
         return sb.ToString().TrimEnd('\n');

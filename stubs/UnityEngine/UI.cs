@@ -54,7 +54,9 @@ namespace UnityEngine.UI
     {
         public enum ContentType { Standard }
         public ContentType contentType;
-        public string text = "";
+        string _text = "";
+        /// What the field holds, shown by its text component.
+        public string text { get => _text; set { _text = value ?? ""; if (textComponent != null) textComponent.text = _text; } }
         public int characterLimit;
         public bool isFocused;
         public Text textComponent;
