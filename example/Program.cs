@@ -51,6 +51,7 @@ static class Program
                 var stars = w.FirstOrDefault(a => a.StartsWith("stars="));
                 GameHost.Spawn(w[1], F(w[2]), F(w[3]), w.Contains("tame"), stars != null ? int.Parse(stars.Substring(6)) : 0);
                 break;
+            case "wild": GameHost.Wild(w[1], F(w[2]), F(w[3])); break;
             case "goto": GameHost.GoTo(F(w[1]), F(w[2])); break;
             case "give": GameHost.Give(w[1], int.Parse(w[2])); break;
             case "hammer": GameHost.Hammer(); break;

@@ -46,6 +46,17 @@ public static partial class GameHost
         return go;
     }
 
+    /// <summary>The world's spawn system trying that point: the creature appears where it agrees.</summary>
+    public static GameObject Wild(string prefab, float x, float z)
+    {
+        var p = ZNetScene.instance?.GetPrefab(prefab);
+        if (p == null) { Say($"  no prefab {prefab}"); return null; }
+        var go = UnityEngine.Object.FindObjectsByType<SpawnSystem>(FindObjectsSortMode.None)[0].Spawn(new SpawnSystem.SpawnData { m_prefab = p }, Ground(x, z));
+        Say(go != null ? $"  spawned {prefab} #{Id(go)}" : string.Format(CultureInfo.InvariantCulture, "  no spawn at ({0}, {1})", x, z));
+        Engine.Step();
+        return go;
+    }
+
     /// <summary>Walks there, as long as it takes (two minutes at most).</summary>
     public static void GoTo(float x, float z)
     {
@@ -113,10 +124,14 @@ public static partial class GameHost
         return "  " + MessageHud.Plain(h.GetHoverText()).Replace("\n", "\n  ");
     }
 
+    /// <summary>Stamina a strike costs.</summary>
+    public const float StrikeStamina = 10f;
+
     public static void Hit(string target, float damage)
     {
         var go = Find(target);
         if (go == null) { Say($"  nothing to hit: {target}"); return; }
+        Me.UseStamina(StrikeStamina);
         var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = damage }, m_point = go.transform.position, m_dir = (go.transform.position - Me.transform.position).normalized, m_hitType = HitData.HitType.PlayerHit };
         hit.SetAttacker(Me);
         var c = go.GetComponent<Character>();
@@ -167,7 +182,7 @@ public static partial class GameHost
         return sb.ToString().TrimEnd('\n');
     }
 
-    /// <summary>Each character within 60 m: name as shown, health, place, whether it stands or lies, whether its bar is up.</summary>
+    /// <summary>Each character within 60 m: name as shown, health, place, whether it stands or lies, whether its bar is up; the local player's stamina.</summary>
     public static string Look()
     {
         var sb = new StringBuilder();
@@ -175,9 +190,10 @@ public static partial class GameHost
         {
             var anim = c.GetComponentInChildren<Animator>(true);
             bool lying = c.IsDead() || c.Emote == "rest" || (anim != null && anim.GetBool("sleeping"));
-            sb.Append(string.Format(CultureInfo.InvariantCulture, "  {0} #{1}: {2:0}/{3:0} hp at {4} {5}{6}\n",
+            sb.Append(string.Format(CultureInfo.InvariantCulture, "  {0} #{1}: {2:0}/{3:0} hp at {4} {5}{6}{7}\n",
                 MessageHud.Plain(c.GetHoverName()), Id(c.gameObject), c.GetHealth(), c.GetMaxHealth(), c.transform.position,
-                c.IsDead() ? "dead" : lying ? "lying" : "standing", EnemyHud.instance.Shows(c) ? ", bar shown" : ""));
+                c.IsDead() ? "dead" : lying ? "lying" : "standing", EnemyHud.instance.Shows(c) ? ", bar shown" : "",
+                c == Me ? string.Format(CultureInfo.InvariantCulture, ", stamina {0:0.00}/{1:0.00}", Me.m_stamina, Me.m_maxStamina) : ""));
         }
         return sb.ToString().TrimEnd('\n');
     }

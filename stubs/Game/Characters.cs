@@ -156,6 +156,8 @@ public class Character : MonoBehaviour
     {
         if (IsDead() || !m_nview.IsOwner()) return;
         if (this is Player p && p.InGodMode()) return;
+        // One player's blow lands on another only where the struck one has PvP on.
+        if (this is Player struck && hit.GetAttacker() is Player by && by != struck && !struck.IsPVPEnabled()) return;
         float dmg = hit.GetTotalDamage();
         if (dmg <= 0f) return;
         m_lastHit = hit;
@@ -296,6 +298,8 @@ public sealed class Tameable : MonoBehaviour, Interactable
         var zdo = _character.m_nview.GetZDO();
         bool follows = zdo.GetString(ZDOVars.s_follow, "") == p.GetPlayerName();
         zdo.Set(ZDOVars.s_follow, follows ? "" : p.GetPlayerName());
+        // Told to stay, it stays where it stands: its patrol point is there.
+        if (follows) _ai?.SetPatrolPoint(transform.position);
         p.Message(MessageHud.MessageType.Center, _character.GetHoverName() + (follows ? " $hud_tamestay" : " $hud_tamefollow"));
         return true;
     }

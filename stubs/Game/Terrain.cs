@@ -178,6 +178,10 @@ public sealed class SpawnSystem : MonoBehaviour
             if (p != null && Vector3.Distance(p.transform.position, spawnPoint) < spawn.m_spawnDistance) return false;
         return true;
     }
+
+    /// <summary>The world's spawn at a point: the creature appears where the point is good.</summary>
+    public GameObject Spawn(SpawnData spawn, Vector3 spawnPoint)
+        => IsSpawnPointGood(spawn, ref spawnPoint) ? Instantiate(spawn.m_prefab, spawnPoint, Quaternion.identity) : null;
 }
 
 public sealed class ClutterSystem : MonoBehaviour
