@@ -59,6 +59,8 @@ static class Program
             case "use": GameHost.Use(w[1], Arg(2) == "alt"); break;
             case "hover": Console.WriteLine(GameHost.Hover(w[1])); break;
             case "hit": GameHost.Hit(w[1], F(w[2])); break;
+            case "shoot": GameHost.Shoot(F(w[1]), F(w[2]), Arg(3) != null ? F(w[3]) : 1.5f); break;
+            case "wheel": GameHost.Wheel(F(w[1])); break;
             case "key": GameHost.Key(w[1]); break;
             case "click": GameHost.Click(line.Substring(6).Trim()); break;
             case "type": GameHost.Type(line.Substring(5)); break;

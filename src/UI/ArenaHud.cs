@@ -142,7 +142,7 @@ namespace BattleArena.UI
             }
         }
 
-        // First nearby desk with something worth showing, or null.
+        // First nearby desk, or one with the local player's bet, with something worth showing, or null.
         private static Desk Watched()
         {
             if (Player.m_localPlayer == null)
@@ -158,7 +158,7 @@ namespace BattleArena.UI
                     // Idle-with-nothing is not something anyone needs a line for.
                     continue;
                 }
-                if (d.LocalNear())
+                if (d.LocalNear() || d.StakeOf(Player.m_localPlayer.GetPlayerID(), out _) > 0)
                 {
                     return d;
                 }

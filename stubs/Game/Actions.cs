@@ -5,6 +5,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -139,6 +140,38 @@ public static partial class GameHost
         Engine.Step();
     }
 
+    /// <summary>Shoots a wood arrow from the chest toward the point that high above the ground, as a bow would; the world runs on while it flies.</summary>
+    public static void Shoot(float x, float z, float height)
+    {
+        var ammo = ObjectDB.instance.GetItemPrefab("ArrowWood").GetComponent<ItemDrop>().m_itemData;
+        var missile = ammo.m_shared.m_attack.m_attackProjectile;
+        var from = Me.GetCenterPoint();
+        var aim = Ground(x, z) + Vector3.up * height;
+        // Aimed above the point by what the arrow drops on its way there.
+        float t = Vector3.Distance(aim, from) / ArrowSpeed;
+        aim.y += 0.5f * missile.GetComponent<Projectile>().m_gravity * t * t;
+        var dir = (aim - from).normalized;
+        var go = UnityEngine.Object.Instantiate(missile, from + dir * (Me.GetRadius() + 0.3f), Quaternion.LookRotation(dir));
+        var hit = new HitData { m_damage = new HitData.DamageTypes { m_pierce = ArrowDamage }, m_dir = dir, m_hitType = HitData.HitType.PlayerHit };
+        hit.SetAttacker(Me);
+        var arrow = go.GetComponent<Projectile>();
+        arrow.Setup(Me, dir * ArrowSpeed, 10f, hit, null, ammo);
+        var at = go.transform.position;
+        Engine.Run(arrow.m_ttl, () => { if (arrow != null) at = arrow.transform.position; return arrow == null || arrow.m_didHit; });
+        Say($"  the arrow ends at {at}");
+    }
+
+    /// <summary>A wood arrow's pierce and a bow's draw speed.</summary>
+    public const float ArrowDamage = 22f, ArrowSpeed = 50f;
+
+    /// <summary>The mouse wheel turns that many notches for one frame.</summary>
+    public static void Wheel(float notches)
+    {
+        ZInput.Scroll = notches;
+        Engine.Step();
+        ZInput.Release();
+    }
+
     /// <summary>The key is down for one frame.</summary>
     public static void Key(string key)
     {
@@ -182,10 +215,11 @@ public static partial class GameHost
         return sb.ToString().TrimEnd('\n');
     }
 
-    /// <summary>Each character within 60 m: name as shown, health, place, whether it stands or lies, whether its bar is up; the local player's stamina.</summary>
+    /// <summary>Where the camera is; each character within 60 m: name as shown, health, place, whether it stands or lies, whether its bar is up;
+    /// the local player's stamina; the colour its name is drawn in and that of a ring under it.</summary>
     public static string Look()
     {
-        var sb = new StringBuilder();
+        var sb = new StringBuilder($"  camera at {GameCamera.instance.transform.position}\n");
         foreach (var c in Character.GetAllCharacters().Where(c => c != null && Vector3.Distance(c.transform.position, Me.transform.position) < 60f))
         {
             var anim = c.GetComponentInChildren<Animator>(true);
@@ -194,6 +228,10 @@ public static partial class GameHost
                 MessageHud.Plain(c.GetHoverName()), Id(c.gameObject), c.GetHealth(), c.GetMaxHealth(), c.transform.position,
                 c.IsDead() ? "dead" : lying ? "lying" : "standing", EnemyHud.instance.Shows(c) ? ", bar shown" : "",
                 c == Me ? string.Format(CultureInfo.InvariantCulture, ", stamina {0:0.00}/{1:0.00}", Me.m_stamina, Me.m_maxStamina) : ""));
+            var tag = Regex.Match(c.GetHoverName(), "<color=([^>]*)>");
+            if (tag.Success) sb.Insert(sb.Length - 1, ", name " + tag.Groups[1].Value.ToUpperInvariant());
+            var ring = c.transform.Cast<Transform>().FirstOrDefault(t => t.gameObject.activeSelf && t.name.EndsWith("ring"))?.GetComponent<MeshRenderer>();
+            if (ring != null) sb.Insert(sb.Length - 1, ", ring #" + ColorUtility.ToHtmlStringRGB(ring.sharedMaterial.color));
         }
         return sb.ToString().TrimEnd('\n');
     }

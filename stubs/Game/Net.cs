@@ -121,7 +121,11 @@ public sealed class ZNet : MonoBehaviour
         return _uid;
     }
 
-    public DateTime GetTime() => Epoch.AddSeconds(Time.time);
+    float _begun;
+    void Awake() => _begun = Time.time;
+
+    /// <summary>The world's time: it begins as the world is entered.</summary>
+    public DateTime GetTime() => Epoch.AddSeconds(Time.time - _begun);
 
     public List<PlayerInfo> GetPlayerList() => Player.GetAllPlayers()
         .Where(p => p != null && p.m_nview != null && p.m_nview.IsValid())

@@ -124,12 +124,11 @@ namespace UnityEngine
         static readonly List<(Object obj, float at)> Doomed = new List<(Object, float)>();
         static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
 
-        /// <summary>Empties the world and restarts its clock and its random numbers.</summary>
+        /// <summary>Empties the world and restarts its random numbers; the clock runs on, as in one process.</summary>
         public static void Reset()
         {
             foreach (var g in RootObjects.ToList()) DestroyNow(g);
             RootObjects.Clear(); Live.Clear(); Doomed.Clear();
-            Time.time = 0; Time.frameCount = 0;
             Random.InitState(12345);
             Application.Reset();
         }

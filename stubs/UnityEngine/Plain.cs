@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's rendering, physics, audio and input types. Nothing is drawn,
-// simulated or heard here: each keeps the data the mod gives it.
+// simulated or heard here: each keeps the data the mod gives it, and a sound that plays is shown.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -212,7 +212,8 @@ namespace UnityEngine
 
     public static class Graphics { public static void Blit(Texture source, RenderTexture dest) { } }
     public static class QualitySettings { public static int globalTextureMipmapLimit; }
-    public static class SystemInfo { public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null; }
+    // A client with a screen: its graphics device is there, though nothing is drawn.
+    public static class SystemInfo { public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Vulkan; }
 
     // No screen is drawn, so a screenshot writes nothing.
     public static class ScreenCapture { public static void CaptureScreenshot(string filename) { } }
@@ -237,8 +238,8 @@ namespace UnityEngine
         public AudioMixerGroup outputAudioMixerGroup;
         public AudioRolloffMode rolloffMode;
         public float volume = 1f, pitch = 1f, spatialBlend, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f;
-        public int PlayCount;
-        public void Play() => PlayCount++;
+        /// <summary>Nothing sounds: what plays is shown, with 3D for a fully spatial source.</summary>
+        public void Play() => MessageHud.Print($"  sound {clip?.name} at {transform.position}{(spatialBlend >= 1f ? " 3D" : "")}");
     }
 
     public sealed class AudioListener : Behaviour { }
@@ -247,7 +248,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null = 4 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
     public enum IndexFormat { UInt16, UInt32 }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 }
@@ -258,7 +259,8 @@ namespace UnityEngine.Audio
     public sealed class AudioMixer : Object
     {
         public readonly List<AudioMixerGroup> Groups = new List<AudioMixerGroup>();
-        public AudioMixerGroup[] FindMatchingGroups(string path) => Groups.Where(g => g.name.StartsWith(path)).ToArray();
+        /// <summary>The groups whose path starts so; every group lies under the root group, Master.</summary>
+        public AudioMixerGroup[] FindMatchingGroups(string path) => Groups.Where(g => ("Master/" + g.name).StartsWith(path)).ToArray();
     }
 }
 
