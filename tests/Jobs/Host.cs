@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -12,8 +14,8 @@ namespace BattleArena.Tests.Jobs
 {
     /// <summary>
     /// The stand-in game started as the example starts it: booted at the start menu in a scratch
-    /// folder, the mod loaded through the chainloader, then into a world. Collects what the game
-    /// shows and every exception logged.
+    /// folder, the mod (and with mods, the stand-in mods first) loaded through the chainloader,
+    /// then into a world. Collects what the game shows and every exception logged.
     /// </summary>
     public sealed class Host : IDisposable
     {
@@ -21,18 +23,22 @@ namespace BattleArena.Tests.Jobs
         public readonly List<string> Shown = new List<string>();
         public readonly List<string> Errors = new List<string>();
 
-        public static Host Start(bool play = true) => new Host(play);
+        public static Host Start(bool mods = false) => new Host(mods);
 
-        Host(bool play)
+        Host(bool mods)
         {
+            // Each start is a new process to the mod: its once-a-process look-up of the leash mod is made anew.
+            typeof(Gameplay.Contender).GetField("_leashLooked", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             Paths.ConfigPath = Path.Combine(Dir, "config");
             Utils.SetSaveDataPath(Path.Combine(Dir, "save"));
             MessageHud.Print = Shown.Add;
             GameHost.Boot();
             Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) Errors.Add(text + "\n" + stack); };
-            Chainloader.Load(new[] { typeof(Jotunn.Main), typeof(BattleArenaPlugin) });
+            var plugins = new List<Type> { typeof(Jotunn.Main), typeof(BattleArenaPlugin) };
+            if (mods) plugins.AddRange(typeof(GameHost).Assembly.GetTypes().Where(t => t.Namespace != null && t.Namespace.StartsWith("Mods.") && typeof(BaseUnityPlugin).IsAssignableFrom(t)));
+            Chainloader.Load(plugins);
             Engine.Step();
-            if (play) GameHost.Play();
+            GameHost.Play();
         }
 
         public static Player Me => Player.m_localPlayer;

@@ -1,0 +1,141 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using BattleArena.Core;
+using BattleArena.Gameplay;
+using UnityEngine;
+using Xunit;
+
+namespace BattleArena.Tests.Jobs
+{
+    /// <summary>Jobs 20 and 21: the other mods, the self-test.</summary>
+    public class ModsTests
+    {
+        /// <summary>A desk at (0, 6) with a red room at (5, 10) and a blue one at (-5, 10).</summary>
+        static Desk Arena(DeathRule death = DeathRule.Spare)
+        {
+            var desk = GameHost.Place("ba_desk", 0f, 6f, 0f).GetComponent<Desk>();
+            GameHost.Place("ba_banner", 5f, 10f, 0f);
+            GameHost.Place("ba_banner", -5f, 10f, 0f);
+            desk.SendRules(new MatchRules { Death = death, TimeIndex = 3 });
+            return desk;
+        }
+
+        static Character Spawn(string prefab, float x, float z, bool tame = true) => GameHost.Spawn(prefab, x, z, tame, 0).GetComponent<Character>();
+
+        static float Xp(Character c, string key) => c.m_nview.GetZDO().GetFloat(key.GetStableHashCode(), 0f);
+
+        [Fact]
+        public void CluckFightersAreCalmInTheCountdownAndStrikeTheArenasFoeWithTheirOwnMovesInTheFight()
+        {
+            using var host = Host.Start(mods: true);
+            var desk = Arena();
+            var red = Spawn("CF_CluckFighter", 5f, 10f);
+            var blue = Spawn("CF_CluckFighter", -5f, 10f);
+            GameHost.Use("ba_desk", true);
+            GameHost.Wait(desk.CountdownLength - 1f);
+            Assert.Equal(Phase.Countdown, desk.Phase);
+            Assert.Equal((40f, 40f), (red.GetHealth(), blue.GetHealth()));
+            Assert.True(Utils.DistanceXZ(red.transform.position, blue.transform.position) > 9f, "calm in their rooms");
+
+            // Her own peck (6, or 12 from a dive), not the arena's brawl.
+            float first = 0f;
+            Engine.Run(120f, () => { if (first == 0f) first = 80f - red.GetHealth() - blue.GetHealth(); return desk.Phase == Phase.Result; });
+            Assert.Contains(first, new[] { 6f, 12f });
+            Assert.False(red.IsDead() || blue.IsDead());
+        }
+
+        [Fact]
+        public void WithoutTheModsAFightRunsAsWithThem()
+        {
+            string[] Fight(bool mods)
+            {
+                using var host = Host.Start(mods);
+                var desk = Arena();
+                Spawn("Boar", 5f, 10f, tame: false);
+                Spawn("Wolf", -5f, 10f, tame: false);
+                GameHost.Use("ba_desk", true);
+                Engine.Run(120f, () => desk.Phase == Phase.Idle);
+                Assert.Equal(mods, GameHost.Prefab("CF_CluckFighter") != null);
+                return host.Shown.Where(s => s.Contains("[center]")).ToArray();
+            }
+            var without = Fight(false);
+            Assert.Contains("  [center] Blue wins", without);
+            Assert.Equal(without, Fight(true));
+        }
+
+        [Fact]
+        public void ForeignBrainsLeashesAndCompanionsAreLeftToTheirOwnMods()
+        {
+            using var host = Host.Start(mods: true);
+            var desk = Arena(DeathRule.AllDie);
+            var thrall = Spawn("TH_Thrall", 6f, 11f, tame: false);
+            var hen = Spawn("Hen", 4f, 9f);
+            var calm = Spawn("Hen", 5f, 11f);
+            GameHost.Use("#" + thrall.GetZDOID().ID, false);
+            GameHost.Use("#" + hen.GetZDOID().ID, true);
+            Assert.Contains("  [center] Hen is on the leash", host.Shown);
+            GameHost.GoTo(5f, 30f);
+            GameHost.Wait(5f);
+            Assert.True(Contender.For(thrall).ForeignBrain);
+            Assert.True(thrall.transform.position.z > 20f, "the thrall follows its master out of the calm room");
+            Assert.True(hen.transform.position.z > 20f, "the leash leads the hen out of the calm room");
+            Assert.Equal(11f, calm.transform.position.z, 1);
+
+            var boar = Spawn("Boar", 30f, 30f);
+            var cub = Spawn("Bjorn_cub", 32f, 30f);
+            var cluck = Spawn("CF_CluckFighter", 34f, 30f);
+            var wolf = Spawn("Wolfborn1", 36f, 30f);
+            foreach (var c in new[] { boar, cub, cluck, wolf }) Experience.Grant(c, 2f);
+            float share = 2f * Cfg.XpFactor.Value;
+            Assert.Equal((share, share, share, 5f * share), (Xp(boar, "pr_xp"), Xp(cub, "br_xp"), Xp(cluck, "cf_xp"), Xp(wolf, "wb_xp")));
+
+            // Under all-to-the-death, its own mod keeps the Wolfborn alive and out: it counts as down.
+            Spawn("Wolfborn1", 5f, 10f);
+            var troll = Spawn("Troll", -5f, 10f, tame: false);
+            var wolfborn = Character.GetAllCharacters().Last(c => Utils.GetPrefabName(c.gameObject) == "Wolfborn1");
+            GameHost.GoTo(0f, 0f);
+            GameHost.Use("ba_desk", true);
+            Engine.Run(30f, () => desk.Phase == Phase.Fight);
+            var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 500f }, m_point = wolfborn.transform.position };
+            hit.SetAttacker(troll);
+            wolfborn.Damage(hit);
+            GameHost.Wait(1f);
+            Assert.False(wolfborn.IsDead());
+            Assert.Equal(1f, wolfborn.GetHealth());
+            Assert.Equal(desk.RoundKey, wolfborn.m_nview.GetZDO().GetInt(Keys.Down, 0));
+        }
+
+        [Fact]
+        public void TheSelfTestWritesItsReportInAScratchFolderAndRefusesWithoutOne()
+        {
+            Environment.SetEnvironmentVariable("BATTLE_SELFTEST", "out");
+            try
+            {
+                using var host = Host.Start();
+                Assert.Null(BattleArenaPlugin.Instance.GetComponent<Dev.SelfTest>());
+            }
+            finally { Environment.SetEnvironmentVariable("BATTLE_SELFTEST", null); }
+
+            var dir = Path.Combine(Path.GetTempPath(), "ba-selftest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                File.WriteAllText(Path.Combine(dir, "wait.txt"), "wait 3600\n");
+                var example = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("example", "bin")), "Example.dll");
+                var run = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true };
+                foreach (var a in new[] { example, "wait.txt", "-savedir", "scratch" }) run.ArgumentList.Add(a);
+                run.Environment["BATTLE_SELFTEST"] = "out";
+                run.Environment["BATTLE_SELFTEST_WORLD"] = "1";
+                run.Environment["BATTLE_SELFTEST_CALM"] = "1";
+                using var p = Process.Start(run);
+                p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(120000));
+                var report = File.ReadAllLines(Path.Combine(dir, "out", "report.txt"));
+                Assert.Matches(@"^RESULT pass [1-9]\d* fail 0$", report.Last());
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+    }
+}
