@@ -21,10 +21,9 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags ?? new object[0];
+            Description = description ?? ""; AcceptableValues = acceptableValues;
         }
     }
 
@@ -75,7 +74,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T _value;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition def, T defaultValue, ConfigDescription description)
             : base(file, def, typeof(T), defaultValue, description)
@@ -91,7 +89,6 @@ namespace BepInEx.Configuration
                 var v = Clamp(value);
                 if (Equals(v, _value)) return;
                 _value = v;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.Changed(this);
             }
         }
@@ -108,7 +105,7 @@ namespace BepInEx.Configuration
         readonly Dictionary<string, ConfigEntryBase> _entries = new Dictionary<string, ConfigEntryBase>();
         readonly Dictionary<string, string> _stored = new Dictionary<string, string>();
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        public bool SaveOnConfigSet { get; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit)
@@ -119,7 +116,6 @@ namespace BepInEx.Configuration
         }
 
         public ConfigEntryBase this[string section, string key] => _entries.TryGetValue(section + "\n" + key, out var e) ? e : null;
-        public IEnumerable<ConfigEntryBase> Entries => _entries.Values;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));

@@ -9,13 +9,11 @@ using UnityEngine;
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 public sealed class Piece : MonoBehaviour
@@ -82,7 +80,7 @@ public sealed class CraftingStation : MonoBehaviour
     public GameObject m_areaMarker;
 }
 
-/// <summary>Draws a ring of segments on the ground: here the segments are placed and kept.</summary>
+/// <summary>Draws a ring of segments on the ground: here it keeps its radius and segments and draws nothing.</summary>
 public sealed class CircleProjector : MonoBehaviour
 {
     public float m_radius = 5f, m_speed = 0.1f, m_start, m_turns = 1f;
@@ -90,36 +88,6 @@ public sealed class CircleProjector : MonoBehaviour
     public GameObject m_prefab;
     public LayerMask m_mask;
     public bool m_sliceLines;
-    readonly List<GameObject> _segments = new List<GameObject>();
-
-    void Start() => Build();
-
-    void Update()
-    {
-        if (_segments.Count != m_nrOfSegments) Build();
-        for (int i = 0; i < _segments.Count; i++)
-        {
-            float a = (m_start + m_turns * 360f * i / Mathf.Max(1, m_nrOfSegments)) * Mathf.Deg2Rad;
-            var p = transform.position + new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)) * m_radius;
-            if (ZoneSystem.instance != null) p.y = ZoneSystem.instance.GetGroundHeight(p);
-            _segments[i].transform.position = p;
-        }
-    }
-
-    void Build()
-    {
-        foreach (var s in _segments) Destroy(s);
-        _segments.Clear();
-        if (m_prefab == null) return;
-        for (int i = 0; i < m_nrOfSegments; i++)
-        {
-            var s = Instantiate(m_prefab, transform.position, Quaternion.identity);
-            s.transform.SetParent(transform, true);
-            _segments.Add(s);
-        }
-    }
-
-    public int SegmentsShown => _segments.Count;
 }
 
 public static class PrivateArea
@@ -143,9 +111,7 @@ public sealed class Chair : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
 public sealed class Destructible : MonoBehaviour { }

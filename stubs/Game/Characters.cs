@@ -45,15 +45,14 @@ public sealed class SEMan
 {
     readonly List<StatusEffect> _effects = new List<StatusEffect>();
     public List<StatusEffect> GetStatusEffects() => _effects;
-    public void AddStatusEffect(StatusEffect se) => _effects.Add(se);
     public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) => _effects.Remove(se);
 }
 
 public sealed class ZSyncAnimation : MonoBehaviour
 {
-    public string LastTrigger;
     public void SetBool(string name, bool value) => GetComponentInChildren<Animator>(true)?.SetBool(name, value);
-    public void SetTrigger(string name) => LastTrigger = name;
+    /// <summary>A one-off animation: nothing is drawn, so nothing is kept of it.</summary>
+    public void SetTrigger(string name) { }
 }
 
 public class Character : MonoBehaviour
@@ -210,7 +209,7 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     [Serializable]
-    public sealed class ItemSet { public string m_name = ""; public GameObject[] m_items = new GameObject[0]; }
+    public sealed class ItemSet { public GameObject[] m_items = new GameObject[0]; }
 
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
@@ -303,8 +302,6 @@ public sealed class Tameable : MonoBehaviour, Interactable
         p.Message(MessageHud.MessageType.Center, _character.GetHoverName() + (follows ? " $hud_tamestay" : " $hud_tamefollow"));
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     /// <summary>Follows the player its ZDO names, or nobody.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -442,7 +439,6 @@ public sealed class Player : Humanoid
     public void SetGodMode(bool god) => _god = god;
     public bool InGodMode() => _god;
     public bool InGhostMode() => _ghost;
-    public void SetGhostMode(bool ghost) => _ghost = ghost;
     public bool InDebugFlyMode() => _fly;
     public bool InPlaceMode() => _placeMode;
     public void SetPlaceMode(bool on) => _placeMode = on;

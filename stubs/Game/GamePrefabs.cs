@@ -131,8 +131,7 @@ public static partial class GameHost
             station.m_areaMarker = marker;
         }
 
-        var table = NewPrefab("_HammerPieceTable").AddComponent<PieceTable>();
-        Prefab("Hammer").AddComponent<PieceTable>().m_pieces = table.m_pieces;
+        Prefab("Hammer").AddComponent<PieceTable>();
 
         var player = NewPrefab("Player", typeof(ZNetView), typeof(Rigidbody), typeof(ZSyncAnimation));
         player.AddComponent<CapsuleCollider>().radius = 0.4f;

@@ -13,8 +13,6 @@ public sealed class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center = 2 }
     public static MessageHud instance { get; set; }
-    /// <summary>Everything shown, newest last.</summary>
-    public readonly List<string> Shown = new List<string>();
     /// <summary>Where shown messages are printed; the console unless the host says otherwise.</summary>
     public static Action<string> Print = Console.WriteLine;
 
@@ -25,7 +23,6 @@ public sealed class MessageHud : MonoBehaviour
     {
         var shown = Plain(Localization.instance != null ? Localization.instance.Localize(text) : text);
         if (amount > 1) shown += " x" + amount;
-        Shown.Add(shown);
         Print($"  [{(type == MessageType.Center ? "center" : "top left")}] {shown.Replace("\n", " / ")}");
     }
 
@@ -174,7 +171,6 @@ public sealed class Menu : MonoBehaviour
     public static Menu instance { get; set; }
     bool _visible;
     public static bool IsVisible() => instance != null && instance._visible;
-    public void Show() => _visible = true;
     public void Hide() => _visible = false;
 }
 
@@ -187,11 +183,10 @@ public sealed class AudioMan : MonoBehaviour
     public AudioMixer m_masterMixer;
 }
 
-/// <summary>Words by token for the chosen language, English where it has none.</summary>
+/// <summary>Words by token in each language; the game here speaks English.</summary>
 public sealed class Localization
 {
     public static Localization instance { get; set; }
-    public string Language = "English";
     readonly Dictionary<string, Dictionary<string, string>> _words = new Dictionary<string, Dictionary<string, string>>();
 
     public void AddWord(string language, string token, string text)
@@ -200,14 +195,7 @@ public sealed class Localization
         d[token] = text;
     }
 
-    public bool Has(string language, string token) => _words.TryGetValue(language, out var d) && d.ContainsKey(token);
-
-    string Word(string token)
-    {
-        if (_words.TryGetValue(Language, out var d) && d.TryGetValue(token, out var w)) return w;
-        if (_words.TryGetValue("English", out d) && d.TryGetValue(token, out w)) return w;
-        return null;
-    }
+    string Word(string token) => _words.TryGetValue("English", out var d) && d.TryGetValue(token, out var w) ? w : null;
 
     /// <summary>Each $token becomes its word; one with no word stays as it is.</summary>
     public string Localize(string text)

@@ -29,8 +29,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => UserID + ":" + ID;
 }
 
@@ -57,7 +55,6 @@ public sealed class ZDO
 
     public int GetPrefab() => Prefab;
     public long GetOwner() => Owner;
-    public void SetOwner(long peer) => Owner = peer;
     public Vector3 GetPosition() => Position;
     public void SetPosition(Vector3 p) => Position = p;
 
@@ -111,8 +108,6 @@ public sealed class ZNet : MonoBehaviour
     public static ZNet instance { get; set; }
     static long _uid;
     static readonly DateTime Epoch = new DateTime(2026, 1, 1, 8, 0, 0, DateTimeKind.Utc);
-    public static bool IsServerHost;
-    public static World ServerWorld;
 
     /// <summary>This peer's id, drawn once from the seeded Random.</summary>
     public static long GetUID()
@@ -131,13 +126,9 @@ public sealed class ZNet : MonoBehaviour
         .Where(p => p != null && p.m_nview != null && p.m_nview.IsValid())
         .Select(p => new PlayerInfo { m_name = p.GetPlayerName(), m_characterID = p.GetZDOID() }).ToList();
 
-    public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
-    {
-        IsServerHost = server;
-        ServerWorld = world;
-    }
-
-    public static void ResetServerHost() { IsServerHost = false; ServerWorld = null; }
+    // This one process is the server already: nothing of a host's server is kept.
+    public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world) { }
+    public static void ResetServerHost() { }
     internal static void ResetUid() => _uid = 0;
 }
 
@@ -178,7 +169,6 @@ public abstract class RpcTable
 public sealed class ZRoutedRpc : RpcTable
 {
     public static ZRoutedRpc instance { get; set; }
-    public const long Everybody = 0L;
 
     public void Register<T>(string name, Action<long, T> f) => Add(name, f);
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);

@@ -35,7 +35,7 @@ public sealed class TerrainOp : MonoBehaviour
         public float m_levelRadius = 2f;
         public bool m_square = true;
         public bool m_raise;
-        public float m_raiseRadius = 2f, m_raisePower, m_raiseDelta;
+        public float m_raiseRadius = 2f;
         public bool m_smooth;
         public float m_smoothRadius = 2f, m_smoothPower = 3f;
         public bool m_paintCleared = true, m_paintHeightCheck;

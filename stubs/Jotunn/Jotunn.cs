@@ -50,12 +50,8 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients; EnforceSameVersion = enforceSameVersion;
-        }
+        // One process is server and client here: there is no other peer to check against.
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 
     public static class AssetUtils
@@ -103,7 +99,6 @@ namespace Jotunn.Entities
             Localization.instance?.AddWord(language, token, translation);
         }
 
-        public IEnumerable<string> GetLanguages() => Texts.Keys;
         public string TryTranslate(string language, string token) => Texts.TryGetValue(language, out var d) && d.TryGetValue(token, out var t) ? t : null;
     }
 
@@ -196,11 +191,7 @@ namespace Jotunn.Managers
         public Skills.SkillDef GetSkill(string identifier) => _skills.TryGetValue(identifier, out var d) ? d : null;
     }
 
-    public sealed class ConfigurationSynchronizationEventArgs : EventArgs
-    {
-        public bool InitialSynchronization { get; set; }
-        public HashSet<string> UpdatedPluginGUIDs { get; set; } = new HashSet<string>();
-    }
+    public sealed class ConfigurationSynchronizationEventArgs : EventArgs { }
 
     public static class SynchronizationManager
     {
@@ -208,7 +199,7 @@ namespace Jotunn.Managers
 
         /// <summary>The server's admin-only settings have arrived; this peer is the server, so they are the ones it holds.</summary>
         public static void Synchronize(bool initial)
-            => OnConfigurationSynchronized?.Invoke(null, new ConfigurationSynchronizationEventArgs { InitialSynchronization = initial });
+            => OnConfigurationSynchronized?.Invoke(null, new ConfigurationSynchronizationEventArgs());
     }
 
     public sealed class RenderManager

@@ -46,8 +46,6 @@ namespace AnimalLeash.Gameplay
             return true;
         }
 
-        public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
         // Runs after the animal's brain, so the leash has the last word on where it goes.
         void FixedUpdate()
         {

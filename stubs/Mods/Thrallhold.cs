@@ -29,7 +29,5 @@ namespace Thrallhold.Gameplay
             p.Message(MessageHud.MessageType.Center, GetComponent<Character>().GetHoverName() + (bound ? " is set free" : " serves " + p.GetPlayerName()));
             return true;
         }
-
-        public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     }
 }

@@ -22,7 +22,6 @@ namespace UnityEngine
                 if (this is MonoBehaviour m && m.Awoken && gameObject.activeInHierarchy) Engine.Call(m, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -37,9 +36,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-
-        public void StopCoroutine(Coroutine c) { if (c != null) c.Done = true; }
-        public void StopAllCoroutines() { foreach (var c in Routines) c.Done = true; }
     }
 
     public class YieldInstruction { }

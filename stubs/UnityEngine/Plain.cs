@@ -24,12 +24,7 @@ namespace UnityEngine
         A = 97, D = 100, E = 101, K = 107, JoystickButton1 = 331, KeypadEnter = 271, RightArrow = 275, LeftArrow = 276,
     }
 
-    public struct LayerMask
-    {
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-    }
+    public struct LayerMask { }
 
     public sealed class Shader : Object
     {
@@ -67,7 +62,7 @@ namespace UnityEngine
         }
 
         public Color color { get => GetColor(Shader.PropertyToID("_Color")); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => _values.TryGetValue(Shader.PropertyToID("_MainTex"), out var t) ? (Texture)t : null; set => SetTexture(Shader.PropertyToID("_MainTex"), value); }
+        public Texture mainTexture { set => SetTexture(Shader.PropertyToID("_MainTex"), value); }
         public bool HasProperty(int id) => shader != null && shader.Has(id);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public void EnableKeyword(string k) => Keywords.Add(k);
@@ -75,7 +70,6 @@ namespace UnityEngine
         public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
         public Color GetColor(int id) => _values.TryGetValue(id, out var c) ? (Color)c : Color.white;
         public void SetFloat(int id, float v) => _values[id] = v;
-        public float GetFloat(int id) => _values.TryGetValue(id, out var v) ? (float)v : 0f;
         public void SetTexture(int id, Texture t) => _values[id] = t;
     }
 
@@ -122,19 +116,9 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uv = u.ToArray(); }
         public void SetTriangles(List<int> t, int submesh, bool calculateBounds) => triangles = t.ToArray();
         public void RecalculateTangents() { }
-        public Bounds bounds
-        {
-            get
-            {
-                if (vertices.Length == 0) return new Bounds();
-                var b = new Bounds(vertices[0], Vector3.zero);
-                foreach (var v in vertices) b.Encapsulate(new Bounds(v, Vector3.zero));
-                return b;
-            }
-        }
     }
 
-    public sealed class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+    public sealed class MeshFilter : Component { public Mesh sharedMesh; }
 
     public class Renderer : Component
     {
@@ -168,24 +152,22 @@ namespace UnityEngine
 
     public sealed class LineRenderer : Renderer
     {
-        public bool useWorldSpace = true, loop;
+        public bool useWorldSpace = true;
         public float startWidth, endWidth;
         Vector3[] _points = new Vector3[0];
-        public int positionCount { get => _points.Length; set => Array.Resize(ref _points, value); }
+        public int positionCount { set => Array.Resize(ref _points, value); }
         public void SetPosition(int i, Vector3 p) => _points[i] = p;
-        public Vector3 GetPosition(int i) => _points[i];
     }
 
-    public class Collider : Component { public bool enabled = true, isTrigger; }
+    public class Collider : Component { public bool enabled = true; }
     public sealed class BoxCollider : Collider { public Vector3 center, size = Vector3.one; }
-    public sealed class CapsuleCollider : Collider { public float radius = 0.5f, height = 2f; public Vector3 center; }
-    public sealed class SphereCollider : Collider { public float radius = 0.5f; public Vector3 center; }
+    public sealed class CapsuleCollider : Collider { public float radius = 0.5f, height = 2f; }
 
     public sealed class Rigidbody : Component
     {
         public bool isKinematic;
         public Vector3 linearVelocity;
-        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Vector3 position { set => transform.position = value; }
     }
 
     public sealed class AnimatorControllerParameter

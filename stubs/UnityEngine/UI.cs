@@ -10,14 +10,13 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction a) => _calls.Add(a);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (var a in _calls.ToArray()) a(); }
     }
 }
 
 namespace UnityEngine.UI
 {
-    public struct ColorBlock { public Color normalColor, highlightedColor, pressedColor, disabledColor; }
+    public struct ColorBlock { public Color normalColor; }
 
     public class Graphic : Behaviour
     {
@@ -26,7 +25,7 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public sealed class Image : Graphic { public Sprite sprite; }
+    public sealed class Image : Graphic { }
 
     public sealed class Text : Graphic
     {

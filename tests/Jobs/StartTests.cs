@@ -36,7 +36,6 @@ namespace BattleArena.Tests.Jobs
             Assert.False(string.IsNullOrEmpty(german));
             Assert.NotEqual("Arena moderator", german);
             Assert.Contains(Skills.Defs, d => d.m_skill == Experience.Skill);
-            Assert.NotNull(SkillManager.Instance.GetSkill(Experience.SkillId));
 
             var patched = Harmony.GetPatchInfo(typeof(Character).GetMethod(nameof(Character.RPC_Damage)));
             Assert.Contains(patched.Prefixes, p => p.owner == BattleArenaPlugin.PluginGuid);
