@@ -93,8 +93,9 @@ static class Program
         int at = rest.LastIndexOf(" as ", StringComparison.Ordinal);
         if (at > 0)
         {
-            who = GameHost.Find(rest.Substring(at + 4).Trim())?.GetComponent<Character>();
-            if (who == null) { Console.WriteLine("  no character " + rest.Substring(at + 4).Trim()); return; }
+            var target = rest.Substring(at + 4).Trim();
+            who = GameHost.Find(target)?.GetComponent<Character>();
+            if (who == null) { Console.WriteLine("  no character " + target); return; }
             rest = rest.Substring(0, at);
         }
         var w = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);

@@ -224,11 +224,12 @@ public static partial class GameHost
         {
             var anim = c.GetComponentInChildren<Animator>(true);
             bool lying = c.IsDead() || c.Emote == "rest" || (anim != null && anim.GetBool("sleeping"));
+            var name = c.GetHoverName();
             sb.Append(string.Format(CultureInfo.InvariantCulture, "  {0} #{1}: {2:0}/{3:0} hp at {4} {5}{6}{7}\n",
-                MessageHud.Plain(c.GetHoverName()), Id(c.gameObject), c.GetHealth(), c.GetMaxHealth(), c.transform.position,
+                MessageHud.Plain(name), Id(c.gameObject), c.GetHealth(), c.GetMaxHealth(), c.transform.position,
                 c.IsDead() ? "dead" : lying ? "lying" : "standing", EnemyHud.instance.Shows(c) ? ", bar shown" : "",
                 c == Me ? string.Format(CultureInfo.InvariantCulture, ", stamina {0:0.00}/{1:0.00}", Me.m_stamina, Me.m_maxStamina) : ""));
-            var tag = Regex.Match(c.GetHoverName(), "<color=([^>]*)>");
+            var tag = Regex.Match(name, "<color=([^>]*)>");
             if (tag.Success) sb.Insert(sb.Length - 1, ", name " + tag.Groups[1].Value.ToUpperInvariant());
             var ring = c.transform.Cast<Transform>().FirstOrDefault(t => t.gameObject.activeSelf && t.name.EndsWith("ring"))?.GetComponent<MeshRenderer>();
             if (ring != null) sb.Insert(sb.Length - 1, ", ring #" + ColorUtility.ToHtmlStringRGB(ring.sharedMaterial.color));

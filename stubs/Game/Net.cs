@@ -119,8 +119,9 @@ public sealed class ZNet : MonoBehaviour
     float _begun;
     void Awake() => _begun = Time.time;
 
-    /// <summary>The world's time: it begins as the world is entered.</summary>
-    public DateTime GetTime() => Epoch.AddSeconds(Time.time - _begun);
+    /// <summary>Seconds of the world's time: it begins as the world is entered.</summary>
+    internal float Seconds => Time.time - _begun;
+    public DateTime GetTime() => Epoch.AddSeconds(Seconds);
 
     public List<PlayerInfo> GetPlayerList() => Player.GetAllPlayers()
         .Where(p => p != null && p.m_nview != null && p.m_nview.IsValid())

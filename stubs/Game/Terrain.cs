@@ -200,9 +200,6 @@ public sealed class EnvMan : MonoBehaviour
     public float m_debugTime = 0.5f;
     public string m_debugEnv = "";
 
-    float _begun;
-    void Awake() => _begun = Time.time;
-
     /// <summary>Game days since the world began, the first being day 1.</summary>
-    public int GetDay() => (int)((Time.time - _begun) / DayLength) + 1;
+    public int GetDay() => (int)(ZNet.instance.Seconds / DayLength) + 1;
 }
