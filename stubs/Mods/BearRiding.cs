@@ -22,7 +22,7 @@ namespace BearRiding.Gameplay
         {
             var nview = GetComponent<ZNetView>();
             if (nview == null || !nview.IsValid()) return;
-            nview.Register<float>("BR_Xp", (sender, xp) => { if (nview.IsOwner()) nview.GetZDO().Set(XpKey, nview.GetZDO().GetFloat(XpKey, 0f) + xp); });
+            nview.Register<float>("BR_Xp", (sender, xp) => global::Mods.ModXp.Add(nview, XpKey, xp));
         }
     }
 }

@@ -102,11 +102,6 @@ namespace CluckFighters.Gameplay
         }
 
         /// <summary>Her mod's experience, counted in the creature's ZDO.</summary>
-        public void AddXp(float xp)
-        {
-            if (_nview == null || !_nview.IsValid()) return;
-            var zdo = _nview.GetZDO();
-            zdo.Set(XpKey, zdo.GetFloat(XpKey, 0f) + xp);
-        }
+        public void AddXp(float xp) => global::Mods.ModXp.Add(_nview, XpKey, xp);
     }
 }

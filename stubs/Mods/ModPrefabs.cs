@@ -1,5 +1,6 @@
-// Stand-in helper for the other mods' stand-ins in this folder: a mod's own creature is a copy of
-// one of the game's, kept inactive under the mods' library like the game's own prefabs.
+// Stand-in helpers for the other mods' stand-ins in this folder: a mod's own creature is a copy of
+// one of the game's, kept inactive under the mods' library like the game's own prefabs; a mod's
+// experience is counted in its creature's ZDO.
 using UnityEngine;
 
 namespace Mods
@@ -22,6 +23,16 @@ namespace Mods
             copy.SetActive(true);
             GameHost.AddPrefab(copy);
             return copy;
+        }
+    }
+
+    static class ModXp
+    {
+        /// <summary>Adds to the count under that key, on the creature's owner.</summary>
+        public static void Add(ZNetView nview, int key, float xp)
+        {
+            if (nview == null || !nview.IsValid() || !nview.IsOwner()) return;
+            nview.GetZDO().Set(key, nview.GetZDO().GetFloat(key, 0f) + xp);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace PigRiding.Gameplay
         {
             var nview = GetComponent<ZNetView>();
             if (nview == null || !nview.IsValid()) return;
-            nview.Register<float>("PR_Xp", (sender, xp) => { if (nview.IsOwner()) nview.GetZDO().Set(XpKey, nview.GetZDO().GetFloat(XpKey, 0f) + xp); });
+            nview.Register<float>("PR_Xp", (sender, xp) => global::Mods.ModXp.Add(nview, XpKey, xp));
         }
     }
 }

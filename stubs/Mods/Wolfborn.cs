@@ -33,11 +33,7 @@ namespace Wolfborn
 
         void Awake() => _me = GetComponent<Character>();
 
-        public void AddXP(float xp)
-        {
-            var nview = _me.m_nview;
-            if (nview != null && nview.IsValid()) nview.GetZDO().Set(XpKey, nview.GetZDO().GetFloat(XpKey, 0f) + xp);
-        }
+        public void AddXP(float xp) => global::Mods.ModXp.Add(_me.m_nview, XpKey, xp);
 
         void Update() { if (_me.m_aiSkipTarget && _me.GetHealthPercentage() > 0.15f) _me.m_aiSkipTarget = false; }
 
