@@ -95,9 +95,7 @@ namespace BattleArena.Tests.Jobs
         public void GatesShutInTheCountdownAndOpenInTheFight()
         {
             using var host = Host.Start();
-            var desk = GameHost.Place("ba_desk", 0f, 6f, 0f).GetComponent<Desk>();
-            GameHost.Place("ba_banner", 5f, 10f, 0f);
-            GameHost.Place("ba_banner", -5f, 10f, 0f);
+            var desk = Host.Arena();
             var grid = GameHost.Place("ba_gate_s", 0f, 20f, 0f).GetComponentsInChildren<Transform>(true).First(t => t.name == "ba_grid");
             float shut = grid.localPosition.y;
             GameHost.Spawn("Boar", 5f, 10f, false, 0);

@@ -11,15 +11,8 @@ namespace BattleArena.Tests.Jobs
     /// <summary>Jobs 10 to 12: the combat rules, creatures fighting, experience.</summary>
     public class CombatTests
     {
-        /// <summary>A desk at (0, 6) with a red room at (5, 10) and a blue one at (-5, 10).</summary>
         static Desk Arena(ModeChoice mode = ModeChoice.Auto, DeathRule death = DeathRule.Spare)
-        {
-            var desk = GameHost.Place("ba_desk", 0f, 6f, 0f).GetComponent<Desk>();
-            GameHost.Place("ba_banner", 5f, 10f, 0f);
-            GameHost.Place("ba_banner", -5f, 10f, 0f);
-            desk.SendRules(new MatchRules { Mode = mode, Death = death, TimeIndex = 3 });
-            return desk;
-        }
+            => Host.Arena(new MatchRules { Mode = mode, Death = death, TimeIndex = 3 });
 
         static Character Spawn(string prefab, float x, float z, bool tame = false) => GameHost.Spawn(prefab, x, z, tame, 0).GetComponent<Character>();
 

@@ -14,10 +14,7 @@ namespace BattleArena.Tests.Jobs
         /// <summary>A desk at (0, 6) with a red room at (5, 10) and a blue one at (-5, 10), and a fighter in each.</summary>
         static Desk Arena(string red, string blue, int timeIndex = 3)
         {
-            var desk = GameHost.Place("ba_desk", 0f, 6f, 0f).GetComponent<Desk>();
-            GameHost.Place("ba_banner", 5f, 10f, 0f);
-            GameHost.Place("ba_banner", -5f, 10f, 0f);
-            desk.SendRules(new MatchRules { TimeIndex = timeIndex });
+            var desk = Host.Arena(new MatchRules { TimeIndex = timeIndex });
             GameHost.Spawn(red, 5f, 10f, false, 0);
             GameHost.Spawn(blue, -5f, 10f, false, 0);
             return desk;

@@ -11,22 +11,13 @@ namespace BattleArena.Tests.Jobs
     /// <summary>Jobs 7 to 9: a fight at the desk, the desk panel, announcements and fight news.</summary>
     public class DeskTests
     {
-        /// <summary>A desk at (0, 6) with a red room at (5, 10) and a blue one at (-5, 10).</summary>
-        static Desk Arena()
-        {
-            var desk = GameHost.Place("ba_desk", 0f, 6f, 0f).GetComponent<Desk>();
-            GameHost.Place("ba_banner", 5f, 10f, 0f);
-            GameHost.Place("ba_banner", -5f, 10f, 0f);
-            return desk;
-        }
-
         static Character Spawn(string prefab, float x, float z) => GameHost.Spawn(prefab, x, z, false, 0).GetComponent<Character>();
 
         [Fact]
         public void ALeverFightIsCalledFoughtToAWinnerEachFallToldOnceAndEndsIdleAndHealed()
         {
             using var host = Host.Start();
-            var desk = Arena();
+            var desk = Host.Arena();
             var boar = Spawn("Boar", 5f, 10f);
             GameHost.Use("ba_desk", true);
             Assert.Contains("  [center] Nobody to fight: bring at least two into the rooms", host.Shown);
@@ -63,7 +54,7 @@ namespace BattleArena.Tests.Jobs
         public void BestOfThreeKeepsScoreACrowdedChamberSitsOutAndTheLeverStopsAFight()
         {
             using var host = Host.Start();
-            var desk = Arena();
+            var desk = Host.Arena();
             GameHost.Place("ba_chamber", 0f, 14f, 0f);
             Spawn("Boar", 5f, 10f);
             Spawn("Wolf", -5f, 10f);
@@ -92,7 +83,7 @@ namespace BattleArena.Tests.Jobs
         public void ThePanelSetsRulesTakesTheDeskRefusesAnotherModeratorLocksInAFightAndCloses()
         {
             using var host = Host.Start();
-            var desk = Arena();
+            var desk = Host.Arena();
             Spawn("Boar", 5f, 10f);
             Spawn("Wolf", -5f, 10f);
             var skeleton = Spawn("Skeleton_Friendly", 2f, 2f);
@@ -135,7 +126,7 @@ namespace BattleArena.Tests.Jobs
         public void ATypedAnnouncementStandsUnderTheSpeakersNameAndFightNewsCanBeSilenced()
         {
             using var host = Host.Start();
-            var desk = Arena();
+            var desk = Host.Arena();
             Spawn("Boar", 5f, 10f);
             Spawn("Wolf", -5f, 10f);
             GameHost.Use("ba_desk", false);

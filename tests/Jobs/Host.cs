@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using BattleArena.Core;
+using BattleArena.Gameplay;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -42,6 +44,16 @@ namespace BattleArena.Tests.Jobs
         }
 
         public static Player Me => Player.m_localPlayer;
+
+        /// <summary>A desk at (0, 6) with a red room at (5, 10) and a blue one at (-5, 10), under these rules or the default.</summary>
+        public static Desk Arena(MatchRules? rules = null)
+        {
+            var desk = GameHost.Place("ba_desk", 0f, 6f, 0f).GetComponent<Desk>();
+            GameHost.Place("ba_banner", 5f, 10f, 0f);
+            GameHost.Place("ba_banner", -5f, 10f, 0f);
+            if (rules.HasValue) desk.SendRules(rules.Value);
+            return desk;
+        }
 
         public void Dispose()
         {

@@ -12,15 +12,7 @@ namespace BattleArena.Tests.Jobs
     /// <summary>Jobs 20 and 21: the other mods, the self-test.</summary>
     public class ModsTests
     {
-        /// <summary>A desk at (0, 6) with a red room at (5, 10) and a blue one at (-5, 10).</summary>
-        static Desk Arena(DeathRule death = DeathRule.Spare)
-        {
-            var desk = GameHost.Place("ba_desk", 0f, 6f, 0f).GetComponent<Desk>();
-            GameHost.Place("ba_banner", 5f, 10f, 0f);
-            GameHost.Place("ba_banner", -5f, 10f, 0f);
-            desk.SendRules(new MatchRules { Death = death, TimeIndex = 3 });
-            return desk;
-        }
+        static Desk Arena(DeathRule death = DeathRule.Spare) => Host.Arena(new MatchRules { Death = death, TimeIndex = 3 });
 
         static Character Spawn(string prefab, float x, float z, bool tame = true) => GameHost.Spawn(prefab, x, z, tame, 0).GetComponent<Character>();
 
