@@ -105,7 +105,6 @@ namespace BepInEx.Configuration
         readonly Dictionary<string, ConfigEntryBase> _entries = new Dictionary<string, ConfigEntryBase>();
         readonly Dictionary<string, string> _stored = new Dictionary<string, string>();
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit)
@@ -130,13 +129,13 @@ namespace BepInEx.Configuration
                 try { e.Load((T)Text.Read(text, typeof(T))); } catch (Exception) { }
             }
             _entries[id] = e;
-            if (SaveOnConfigSet) Save();
+            Save();
             return e;
         }
 
         internal void Changed(ConfigEntryBase e)
         {
-            if (SaveOnConfigSet) Save();
+            Save();
             SettingChanged?.Invoke(this, new SettingChangedEventArgs(e));
         }
 

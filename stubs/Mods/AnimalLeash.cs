@@ -1,7 +1,8 @@
 // Stand-in for the Animal Leash mod (plugin zap.animalleash): a leash on every tameable animal.
 // Shift+E ties it to the player or lets it go (E is still the tame's own use); while held, the
-// animal is led after its holder.
+// leash leads the animal after its holder in its brain's turn (a prefix on AnimalAI.UpdateAI).
 using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Mods.AnimalLeash
@@ -9,6 +10,8 @@ namespace Mods.AnimalLeash
     [BepInPlugin("zap.animalleash", "Animal Leash", "1.0.0")]
     public sealed class AnimalLeashPlugin : BaseUnityPlugin
     {
+        Harmony _harmony;
+
         void Awake()
         {
             foreach (var prefab in GameHost.Prefabs.ToArray())
@@ -19,7 +22,12 @@ namespace Mods.AnimalLeash
                 prefab.AddComponent<global::AnimalLeash.Gameplay.Leash>();
                 prefab.AddComponent<Tameable>();
             }
+            _harmony = new Harmony("zap.animalleash");
+            _harmony.Patch(AccessTools.Method(typeof(AnimalAI), nameof(AnimalAI.UpdateAI)),
+                prefix: new HarmonyMethod(typeof(global::AnimalLeash.Gameplay.Leash), nameof(global::AnimalLeash.Gameplay.Leash.Lead)));
         }
+
+        void OnDestroy() => _harmony?.UnpatchSelf();
     }
 }
 
@@ -29,13 +37,9 @@ namespace AnimalLeash.Gameplay
     {
         const float Length = 2f;
         Player _holder;
-        BaseAI _ai;
-        ZNetView _nview;
 
         /// <summary>Whether someone holds the animal on the leash.</summary>
         public bool Holds => _holder != null && !_holder.IsDead();
-
-        void Awake() { _ai = GetComponent<BaseAI>(); _nview = GetComponent<ZNetView>(); }
 
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
@@ -46,13 +50,16 @@ namespace AnimalLeash.Gameplay
             return true;
         }
 
-        // Runs after the animal's brain, so the leash has the last word on where it goes.
-        void FixedUpdate()
+        /// <summary>In place of the animal's own brain while it is held: it is led after its holder.</summary>
+        public static bool Lead(AnimalAI __instance, float dt, ref bool __result)
         {
-            if (!Holds || _ai == null || _nview == null || !_nview.IsValid() || !_nview.IsOwner()) return;
-            float away = Utils.DistanceXZ(_holder.transform.position, transform.position);
-            if (away > Length) _ai.MoveTo(Time.fixedDeltaTime, _holder.transform.position, Length, away > 4f * Length);
-            else _ai.StopMoving();
+            var leash = __instance.GetComponent<Leash>();
+            if (leash == null || !leash.Holds) return true;
+            float away = Utils.DistanceXZ(leash._holder.transform.position, __instance.transform.position);
+            if (away > Length) __instance.MoveTo(dt, leash._holder.transform.position, Length, away > 4f * Length);
+            else __instance.StopMoving();
+            __result = true;
+            return false;
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the Cluck Fighters mod (plugin zap.cluckfighters): its fighting hen,
-// CF_CluckFighter, whose own brain (Fighter) finds her foe, closes in and pecks it, now and then
-// in a dive, and counts her experience.
+// CF_CluckFighter, whose own brain (Fighter) picks her foe by her mod's rule, the nearest other
+// cluck fighter in view, closes in and pecks it, now and then in a dive, and counts her experience.
 using System.Runtime.CompilerServices;
 using BepInEx;
 using UnityEngine;
@@ -48,12 +48,19 @@ namespace CluckFighters.Gameplay
             Think(Time.fixedDeltaTime);
         }
 
-        /// <summary>A dive under way first; otherwise the nearest foe, or stand.</summary>
+        /// <summary>A dive under way first; otherwise the nearest other cluck fighter in view, hen against hen, or stand.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Think(float dt)
         {
             if (_diveStart >= 0f) { DiveUpdate(); return true; }
-            var foe = _ai.FindEnemy();
+            Character foe = null;
+            float best = _ai.m_viewRange;
+            foreach (var c in Character.GetAllCharacters())
+            {
+                if (c == _me || c.IsDead() || c.GetComponent<Fighter>() == null) continue;
+                float d = Vector3.Distance(c.transform.position, transform.position);
+                if (d < best) { best = d; foe = c; }
+            }
             if (foe != null) Combat(dt, foe, false);
             else _ai.StopMoving();
             return true;

@@ -19,6 +19,7 @@ namespace BattleArena.Tests.Core
             Assert.Equal(0, side["wolf"]);
             Assert.Equal(3, side["boar"]);
             Assert.Equal(Mode.Duel, Sides.Form(new[] { P("a", 0), P("b", 1) }, ModeChoice.Auto, out _));
+            Assert.Equal(Mode.Teams, Sides.Form(new[] { P("a", 0), P("c", 0), P("b", 1) }, ModeChoice.Auto, out _));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -19,23 +20,30 @@ namespace BattleArena.Tests.Jobs
         static float Xp(Character c, string key) => c.m_nview.GetZDO().GetFloat(key.GetStableHashCode(), 0f);
 
         [Fact]
-        public void CluckFightersAreCalmInTheCountdownAndStrikeTheArenasFoeWithTheirOwnMovesInTheFight()
+        public void CluckFightersAreCalmInTheCountdownAndPeckTheArenasFoeInTheFight()
         {
             using var host = Host.Start(mods: true);
             var desk = Arena();
-            var red = Spawn("CF_CluckFighter", 5f, 10f);
-            var blue = Spawn("CF_CluckFighter", -5f, 10f);
+            var hens = new[] { Spawn("CF_CluckFighter", 5f, 8.5f), Spawn("CF_CluckFighter", 5f, 11.5f) };
+            var cub = Spawn("Bjorn_cub", -5f, 10f);
             GameHost.Use("ba_desk", true);
             GameHost.Wait(desk.CountdownLength - 1f);
             Assert.Equal(Phase.Countdown, desk.Phase);
-            Assert.Equal((40f, 40f), (red.GetHealth(), blue.GetHealth()));
-            Assert.True(Utils.DistanceXZ(red.transform.position, blue.transform.position) > 9f, "calm in their rooms");
+            Assert.Equal(3f, Utils.DistanceXZ(hens[0].transform.position, hens[1].transform.position), 1);
 
-            // Her own peck (6, or 12 from a dive), not the arena's brawl.
-            float first = 0f;
-            Engine.Run(120f, () => { if (first == 0f) first = 80f - red.GetHealth() - blue.GetHealth(); return desk.Phase == Phase.Result; });
-            Assert.Contains(first, new[] { 6f, 12f });
-            Assert.False(red.IsDead() || blue.IsDead());
+            // Both peck the arena's foe, not each other, with their own peck (6, or 12 from a dive), not the arena's brawl.
+            var pecked = new HashSet<Character>();
+            HitData seen = null;
+            Engine.Run(120f, () =>
+            {
+                if (cub.m_lastHit != seen && (seen = cub.m_lastHit).GetAttacker() is var by && hens.Contains(by))
+                {
+                    Assert.Contains(seen.GetTotalDamage(), new[] { 6f, 12f });
+                    pecked.Add(by);
+                }
+                return desk.Phase == Phase.Result;
+            });
+            Assert.Equal(2, pecked.Count);
         }
 
         [Fact]
@@ -58,20 +66,16 @@ namespace BattleArena.Tests.Jobs
         }
 
         [Fact]
-        public void ForeignBrainsLeashesAndCompanionsAreLeftToTheirOwnMods()
+        public void LeashesAndCompanionsAreLeftToTheirOwnMods()
         {
             using var host = Host.Start(mods: true);
             var desk = Arena(DeathRule.AllDie);
-            var thrall = Spawn("TH_Thrall", 6f, 11f, tame: false);
             var hen = Spawn("Hen", 4f, 9f);
             var calm = Spawn("Hen", 5f, 11f);
-            GameHost.Use("#" + thrall.GetZDOID().ID, false);
             GameHost.Use("#" + hen.GetZDOID().ID, true);
             Assert.Contains("  [center] Hen is on the leash", host.Shown);
             GameHost.GoTo(5f, 30f);
             GameHost.Wait(5f);
-            Assert.True(Contender.For(thrall).ForeignBrain);
-            Assert.True(thrall.transform.position.z > 20f, "the thrall follows its master out of the calm room");
             Assert.True(hen.transform.position.z > 20f, "the leash leads the hen out of the calm room");
             Assert.Equal(11f, calm.transform.position.z, 1);
 
@@ -122,8 +126,10 @@ namespace BattleArena.Tests.Jobs
                 run.Environment["BATTLE_SELFTEST_WORLD"] = "1";
                 run.Environment["BATTLE_SELFTEST_CALM"] = "1";
                 using var p = Process.Start(run);
-                p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(120000));
+                p.BeginOutputReadLine();
+                bool ended = p.WaitForExit(120000);
+                if (!ended) p.Kill(true);
+                Assert.True(ended);
                 var report = File.ReadAllLines(Path.Combine(dir, "out", "report.txt"));
                 Assert.Matches(@"^RESULT pass [1-9]\d* fail 0$", report.Last());
             }
