@@ -115,6 +115,8 @@ namespace BattleArena.UI
                 _big.text = left > 0f && left <= 5f ? Mathf.CeilToInt(left).ToString() : "";
                 return;
             }
+            // Past the wait, so the next match's wait calls its marks again.
+            _lastCall = -1;
             switch (watched.Phase)
             {
                 case Phase.Countdown:

@@ -226,8 +226,8 @@ namespace BattleArena.UI
             {
                 me.Message(MessageHud.MessageType.Center, error);
             }
-            _refreshAt = Time.time + 0.3f;   // let the coins' RPC come back before showing the new pile
             Refresh();
+            _refreshAt = Time.time + 0.3f;   // let the coins' RPC come back before showing the new pile
         }
 
         private void LateUpdate()

@@ -26,6 +26,7 @@ public class FighterBoard : MonoBehaviour
     private readonly List<(GameObject go, Text text, Image back, Image fill)> _rows = new();
     private readonly Dictionary<ZDOID, Minimap.PinData> _pins = new();
     private GameObject _root;
+    private Minimap _map;
     private float _tick;
 
     public static void Ensure()
@@ -33,8 +34,8 @@ public class FighterBoard : MonoBehaviour
         // Headless instances have no GUI, so no board is made there.
         if (_instance != null || GUIManager.IsHeadless()) return;
         var go = new GameObject("BA_FighterBoard");
-        // The board survives scene loads, so its pooled rows and pins are kept rather than
-        // rebuilt.
+        // The board survives scene loads; its rows are built anew with a new overlay canvas, and
+        // its pins added anew to a new minimap.
         DontDestroyOnLoad(go);
         _instance = go.AddComponent<FighterBoard>();
     }
@@ -49,6 +50,8 @@ public class FighterBoard : MonoBehaviour
         // The overlay canvas may not exist yet. Returning false leaves _root null, so UpdateList
         // tries again on a later pass.
         if (GUIManager.CustomGUIFront == null) return false;
+        // Rows of an earlier canvas went with it.
+        _rows.Clear();
         _root = new GameObject("BA_FighterList", typeof(RectTransform));
         var root = (RectTransform)_root.transform;
         root.SetParent(GUIManager.CustomGUIFront.transform, false);
@@ -190,6 +193,9 @@ public class FighterBoard : MonoBehaviour
     {
         var map = Minimap.instance;
         if (map == null) return;
+        // Pins of an earlier minimap went with it.
+        if (map != _map) _pins.Clear();
+        _map = map;
         var show = d != null && Cfg.MapPins.Value && d.Phase == Phase.Fight;
         // Any pin whose id is not added here is removed below. When show is false, that means
         // every pin.

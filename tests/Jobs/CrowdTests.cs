@@ -149,6 +149,10 @@ namespace BattleArena.Tests.Jobs
             string hen = look.Split('\n').First(l => l.Contains("Hen")), boar = look.Split('\n').First(l => l.Contains("Boar"));
             Assert.EndsWith($"name {Desk.Hex(0).ToUpperInvariant()}, ring #{ColorUtility.ToHtmlStringRGB(Desk.ColorOf(0))}", hen);
             Assert.EndsWith($"name {Desk.Hex(1).ToUpperInvariant()}, ring #{ColorUtility.ToHtmlStringRGB(Desk.ColorOf(1))}", boar);
+            // The overlay canvas made anew (as on a rejoin): the board lists the fighters on the new one.
+            Object.DestroyImmediate(Jotunn.Managers.GUIManager.CustomGUIFront);
+            GameHost.Wait(0.5f);
+            Assert.Contains("\n  Hen\n  Boar\n", GameHost.Screen());
 
             Host.Me.transform.position = new Vector3(0f, 34f, -75f);
             GameHost.Wait(0.5f);
