@@ -224,8 +224,14 @@ namespace BattleArena.Visual
 
         private void OnDestroy()
         {
-            // The wall is not parented to the desk, so it is removed with it here.
-            if (_wall != null) Object.Destroy(_wall);
+            // The wall is not parented to the desk, so it is removed with it here, and its mesh
+            // and material with it.
+            if (_wall != null)
+            {
+                Object.Destroy(_wall.GetComponent<MeshFilter>().sharedMesh);
+                Object.Destroy(_wall);
+            }
+            if (_mat != null) Object.Destroy(_mat);
         }
     }
 
@@ -265,6 +271,11 @@ namespace BattleArena.Visual
         }
 
         public void Flash() => _flash = 1;
+
+        private void OnDestroy()
+        {
+            if (_glow != null) Destroy(_glow);
+        }
 
         private void Update()
         {
