@@ -9,7 +9,7 @@ using UnityEngine;
 namespace BattleArena.Gameplay
 {
     // ============================================================
-    //  1) Fuel generator
+    //  Fuel generator
     //
     //      Takes the configured fuel item. Alt + Use adds up to 10 at once.
     //      The fuel is stored in the ZDO and only the owner changes it.
@@ -187,7 +187,7 @@ namespace BattleArena.Gameplay
     }
 
     // ============================================================
-    //  2) Dome Core
+    //  Dome Core
     //      Radius selection and on/off. Protects the inside.
     //      Draws by sharing generator fuel. When there is no fuel, it does not work.
     // ============================================================
@@ -316,7 +316,7 @@ namespace BattleArena.Gameplay
     }
 
     // ============================================================
-    //  3) Ring Adapter
+    //  Ring Adapter
     //      Links to the nearest desk. Its generators add to that ring's charge,
     //      and three or more adapters give the ring shield its outline.
     // ============================================================

@@ -33,7 +33,7 @@ namespace BattleArena.Gameplay
                 if (!Valid) return 0;
                 // The stored colour is clamped to the eight palette entries, 0 to 7, so a bad
                 // value cannot index past the colour tables.
-                return Mathf.Clamp(NView.GetZDO().GetInt(Keys.Color, 0), 0, 7);
+                return Mathf.Clamp(NView.GetZDO().GetInt(Keys.Color, 0), 0, Core.Sides.Colors - 1);
             }
         }
 
@@ -72,7 +72,7 @@ namespace BattleArena.Gameplay
             NView = GetComponent<ZNetView>();
             if (NView == null || NView.GetZDO() == null) return;
             Lone = Core.ArenaPieces.Get(Utils.GetPrefabName(gameObject))?.Kind == Core.PieceKind.Chamber;
-            NView.Register<int, float>("BA_BannerSet", RPC_Set);
+            NView.Register<int, float>(Keys.RpcBannerSet, RPC_Set);
 
             ZDO z = NView.GetZDO();
             // Only the owner writes defaults, so two clients loading the piece do not race.
@@ -88,7 +88,7 @@ namespace BattleArena.Gameplay
                         Vector3.Distance(b.transform.position, transform.position) < Cfg.LinkRange.Value * 2f)
                         used.Add(b.Color);
                 int c = 0;
-                while (used.Contains(c) && c < 7) c++;
+                while (used.Contains(c) && c < Core.Sides.Colors - 1) c++;
                 z.Set(Keys.Color, c, false);
                 z.Set(Keys.RoomRadius, Cfg.DefaultRoomRadius.Value);
             }
@@ -169,7 +169,7 @@ namespace BattleArena.Gameplay
             Desk d = Desk;
             if (d != null && d.Running)
             {
-                ((Character)user).Message(MessageHud.MessageType.Center, Lang.T("ba_msg_running"));
+                user.Message(MessageHud.MessageType.Center, Lang.T("ba_msg_running"));
                 return true;
             }
 
@@ -187,11 +187,11 @@ namespace BattleArena.Gameplay
             else
             {
                 // Colours cycle 0 through 7 and back to 0.
-                colour = (colour + 1) % 8;
+                colour = (colour + 1) % Core.Sides.Colors;
             }
             // Changes go through the owner, which clamps them again, so the stored values stay in
             // range whoever sends them.
-            NView.InvokeRPC("BA_BannerSet", colour, radius);
+            NView.InvokeRPC(Keys.RpcBannerSet, colour, radius);
             return true;
         }
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
@@ -199,7 +199,7 @@ namespace BattleArena.Gameplay
         void RPC_Set(long sender, int colour, float radius)
         {
             if (!NView.IsOwner()) return;
-            NView.GetZDO().Set(Keys.Color, Mathf.Clamp(colour, 0, 7), false);
+            NView.GetZDO().Set(Keys.Color, Mathf.Clamp(colour, 0, Core.Sides.Colors - 1), false);
             // A sent radius is held between 1 and 20.
             NView.GetZDO().Set(Keys.RoomRadius, Mathf.Clamp(radius, 1f, 20f));
         }

@@ -106,22 +106,22 @@ namespace BattleArena.Gameplay
             return string.Join("  ·  ", bits.ToArray());
         }
 
-        /// <summary>The last payout note, stored as "total|winners|result|stake"; a negative stake means stakes came back.</summary>
+        /// <summary>The last payout note, stored as "total|house|winners|winner"; a negative winner means stakes came back.</summary>
         public static string LastPayout(Desk d)
         {
             string[] bits = d.Zdo.GetString(Keys.BetNote, "").Split('|');
             int total;
             // A missing or malformed note, or a zero total, shows nothing.
             if (bits.Length < 4 || !int.TryParse(bits[0], out total) || total <= 0) return "";
-            int winners, result, stake;
-            // Unparsable fields read as 0, so a bad result field shows as lost.
-            int.TryParse(bits[1], out winners);
-            int.TryParse(bits[2], out result);
-            int.TryParse(bits[3], out stake);
-            // A negative stake field means stakes were returned; a zero result means nobody won.
-            if (stake < 0) return Lang.T("ba_bet_note_back", total);
-            if (result == 0) return Lang.T("ba_bet_note_lost", total);
-            return Lang.T("ba_bet_note", total, winners, result);
+            int house, winners, winner;
+            // Unparsable fields read as 0, so a bad winners field shows as lost.
+            int.TryParse(bits[1], out house);
+            int.TryParse(bits[2], out winners);
+            int.TryParse(bits[3], out winner);
+            // A negative winner field means stakes were returned; no winners means nobody won.
+            if (winner < 0) return Lang.T("ba_bet_note_back", total);
+            if (winners == 0) return Lang.T("ba_bet_note_lost", total);
+            return Lang.T("ba_bet_note", total, house, winners);
         }
 
         public bool Interact(Humanoid user, bool hold, bool alt)
@@ -131,7 +131,7 @@ namespace BattleArena.Gameplay
             // Without a desk the use is still consumed, and the hover text explains why.
             if (d == null) return true;
             // The panel opens only while bets are open; otherwise the player is told why.
-            if (!d.BetsOpen) { ((Character)user).Message(MessageHud.MessageType.Center, Lang.T(d.Phase == Phase.Fight ? "ba_bet_running" : "ba_bet_wait")); return true; }
+            if (!d.BetsOpen) { user.Message(MessageHud.MessageType.Center, Lang.T(d.Phase == Phase.Fight ? "ba_bet_running" : "ba_bet_wait")); return true; }
             BetPanel.Open(d);
             return true;
         }

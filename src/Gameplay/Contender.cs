@@ -127,7 +127,7 @@ namespace BattleArena.Gameplay
                 }
             }
             if (_trigger != null) Character.m_zanim?.SetTrigger(_trigger);
-            else NView.InvokeRPC(ZNetView.Everybody, "BA_Blow", (int)p.Blow);
+            else NView.InvokeRPC(ZNetView.Everybody, Keys.RpcBlow, (int)p.Blow);
             _hitTarget = t;
             // A borrowed animation trigger lands after a fixed 0.35 s; the profile's own Windup is
             // used only with the RPC blow.
@@ -199,9 +199,9 @@ namespace BattleArena.Gameplay
             NView = GetComponent<ZNetView>();
             if (NView != null && NView.IsValid())
             {
-                NView.Register<int>("BA_Blow", RPC_Blow);
+                NView.Register<int>(Keys.RpcBlow, RPC_Blow);
                 // Experience is applied only on the owner; other clients ignore the RPC.
-                NView.Register<float>("BA_Xp", (sender, points) => { if (IsOwner) Experience.Receive(Character, points); });
+                NView.Register<float>(Experience.Rpc, (sender, points) => { if (IsOwner) Experience.Receive(Character, points); });
             }
             foreach (var mb in GetComponents<MonoBehaviour>())
                 if (mb != null && ForeignBrains.Contains(mb.GetType().FullName)) ForeignBrain = true;
@@ -299,13 +299,13 @@ namespace BattleArena.Gameplay
             var s = Status;
             if (s.What == Standing.Down)
             {
-                if (!((Character)p).InEmote()) p.StartEmote("rest", false);
+                if (!p.InEmote()) p.StartEmote("rest", false);
                 // A downed player is held at 1 hp, like a downed creature.
-                if (((Character)p).GetHealth() < 1f) ((Character)p).SetHealth(1f);
+                if (p.GetHealth() < 1f) p.SetHealth(1f);
                 _wasDown = true;
                 return;
             }
-            if (_wasDown) { _wasDown = false; if (((Character)p).InEmote()) ((Character)p).StopEmote(); }
+            if (_wasDown) { _wasDown = false; if (p.InEmote()) p.StopEmote(); }
             if (s.What == Standing.Calm) HealIfDue(s);
         }
 

@@ -181,15 +181,15 @@ namespace BattleArena.Gameplay
         {
             NView = GetComponent<ZNetView>();
             if (NView == null || NView.GetZDO() == null) return;
-            NView.Register<long>("BA_Lever", RPC_Lever);
-            NView.Register<int>("BA_SetRules", RPC_SetRules);
-            NView.Register<bool>("BA_Gates", RPC_Gates);
-            NView.Register<float>("BA_FieldRadius", RPC_FieldRadius);
-            NView.Register<long, string, string, bool>("BA_Moderate", new RoutedMethod<long, string, string, bool>.Method(RPC_Moderate));
-            NView.Register<long, string, string, int>("BA_Schedule", new RoutedMethod<long, string, string, int>.Method(RPC_Schedule));
-            NView.Register<long, string, string>("BA_AnnounceReq", RPC_Announce);
-            NView.Register<long, string, ZDOID, int, int, int>("BA_Bet", new RoutedMethod<long, string, ZDOID, int, int, int>.Method(RPC_Bet));
-            NView.Register<long>("BA_Claim", RPC_Claim);
+            NView.Register<long>(Keys.RpcLever, RPC_Lever);
+            NView.Register<int>(Keys.RpcSetRules, RPC_SetRules);
+            NView.Register<bool>(Keys.RpcGates, RPC_Gates);
+            NView.Register<float>(Keys.RpcFieldRadius, RPC_FieldRadius);
+            NView.Register<long, string, string, bool>(Keys.RpcModerate, RPC_Moderate);
+            NView.Register<long, string, string, int>(Keys.RpcSchedule, RPC_Schedule);
+            NView.Register<long, string, string>(Keys.RpcAnnounce, RPC_Announce);
+            NView.Register<long, string, ZDOID, int, int, int>(Keys.RpcBet, RPC_Bet);
+            NView.Register<long>(Keys.RpcClaim, RPC_Claim);
 
             All.Add(this);
             Refresh();
@@ -249,7 +249,7 @@ namespace BattleArena.Gameplay
             }
             inv.RemoveItem(CoinName, coins, -1, true);
 
-            NView.InvokeRPC("BA_Bet", p.GetPlayerID(), p.GetPlayerName(), p.GetZDOID(), side,
+            NView.InvokeRPC(Keys.RpcBet, p.GetPlayerID(), p.GetPlayerName(), p.GetZDOID(), side,
                 coins, RoundKey);
             return true;
         }
@@ -261,7 +261,7 @@ namespace BattleArena.Gameplay
             if (p == null || Time.time < _claimAt) return;
             _claimAt = Time.time + 2f;
             if (!LocalNear() || OwedTo(p.GetPlayerID()) <= 0) return;
-            NView.InvokeRPC("BA_Claim", p.GetPlayerID());
+            NView.InvokeRPC(Keys.RpcClaim, p.GetPlayerID());
             _claimAt = Time.time + 6f;
         }
 
@@ -402,11 +402,11 @@ namespace BattleArena.Gameplay
                 Receive(coins);
                 return;
             }
-            ZRoutedRpc.instance?.InvokeRoutedRPC(peer, "BA_Pay", coins);
+            ZRoutedRpc.instance?.InvokeRoutedRPC(peer, Keys.RpcPay, coins);
         }
 
         public static void RegisterPay()
-            => ZRoutedRpc.instance?.Register<int>("BA_Pay", (_, coins) => Receive(coins));
+            => ZRoutedRpc.instance?.Register<int>(Keys.RpcPay, (_, coins) => Receive(coins));
 
         private static void Receive(int coins)
         {
@@ -529,19 +529,19 @@ namespace BattleArena.Gameplay
         public void SendModerate(Character who, bool take)
         {
             if (Valid && who != null)
-                NView.InvokeRPC("BA_Moderate", OperatorId(who), OperatorName(who), who.GetZDOID().ToString(), take);
+                NView.InvokeRPC(Keys.RpcModerate, OperatorId(who), OperatorName(who), who.GetZDOID().ToString(), take);
         }
 
         public void SendSchedule(Character who, int seconds)
         {
             if (!Valid || who == null) return;
-            NView.InvokeRPC("BA_Schedule", OperatorId(who), OperatorName(who), who.GetZDOID().ToString(), seconds);
+            NView.InvokeRPC(Keys.RpcSchedule, OperatorId(who), OperatorName(who), who.GetZDOID().ToString(), seconds);
         }
 
         public void SendAnnounce(Character who, string text)
         {
             if (!Valid || who == null || string.IsNullOrWhiteSpace(text)) return;
-            NView.InvokeRPC("BA_AnnounceReq", OperatorId(who), OperatorName(who),
+            NView.InvokeRPC(Keys.RpcAnnounce, OperatorId(who), OperatorName(who),
                 text.Trim().Length > 160 ? text.Trim().Substring(0, 160) : text.Trim());
         }
 
@@ -731,7 +731,7 @@ namespace BattleArena.Gameplay
 
             // Crowded rooms sit this round out; say who is left waiting in each.
             var line = LineUpNow();
-            var mine = line.Entrants;
+            var entrants = line.Entrants;
             var who = line.Who;
             var mode = line.Mode;
             var side = line.SideOf;
@@ -743,17 +743,17 @@ namespace BattleArena.Gameplay
             }
             if (mode == Mode.None)
             {
-                Message(sender, mine.Count < 2 ? "ba_msg_toofew" : "ba_msg_oneside");
-                if (sender == 0L) Announcement.Send(this, mine.Count < 2 ? "ba_msg_toofew" : "ba_msg_oneside", "", "");
+                Message(sender, entrants.Count < 2 ? "ba_msg_toofew" : "ba_msg_oneside");
+                if (sender == 0L) Announcement.Send(this, entrants.Count < 2 ? "ba_msg_toofew" : "ba_msg_oneside", "", "");
                 return;
             }
 
             // The match goes on only if the same sides line up again; sides that are
             // not banner colours must also hold the same fighters. Otherwise a new
             // match starts and the score is cleared.
-            var sabotaged = side.Values.Distinct().ToHashSet();
-            var intact = sabotaged.SetEquals(Roster.Select(e => e.Side).ToHashSet());
-            if (intact && sabotaged.Any(s => !Sides.IsColor(s)))
+            var sidesNow = side.Values.Distinct().ToHashSet();
+            var intact = sidesNow.SetEquals(Roster.Select(e => e.Side).ToHashSet());
+            if (intact && sidesNow.Any(s => !Sides.IsColor(s)))
             {
                 var last = Roster.ToDictionary(
                     e => new ZDOID(e.User, e.Id).ToString(), e => e.Side);
@@ -775,7 +775,7 @@ namespace BattleArena.Gameplay
             }
 
             var roster = new List<RosterEntry>();
-            foreach (var e in mine)
+            foreach (var e in entrants)
             {
                 var (c, b) = who[e.Id];
                 var id = c.GetZDOID();
@@ -802,7 +802,7 @@ namespace BattleArena.Gameplay
             zdo.Set(Keys.HouseBonus, 0f);
             zdo.Set(Keys.Onlookers, 0, false);
             _outSince.Clear();
-            BattleArenaPlugin.Log.LogInfo($"Arena {zdo.m_uid}: {mode}, {roster.Count} fighters on {sabotaged.Count} sides: "
+            BattleArenaPlugin.Log.LogInfo($"Arena {zdo.m_uid}: {mode}, {roster.Count} fighters on {sidesNow.Count} sides: "
                 + string.Join(", ", roster.Select(r => $"{who[new ZDOID(r.User, r.Id).ToString()].Item1.name.Replace("(Clone)", "")}={r.Side}")));
             SetPhase(Phase.Countdown);
         }
@@ -865,18 +865,18 @@ namespace BattleArena.Gameplay
             else _pendingSince = -1f;
 
             var winner = Outcome.LastStanding(states);
-            if (winner == -1 && Rules.TimeLimitMinutes > 0 && t >= Rules.TimeLimitMinutes * 60f)
+            if (winner == Outcome.Open && Rules.TimeLimitMinutes > 0 && t >= Rules.TimeLimitMinutes * 60f)
                 winner = Outcome.ByHealth(states);
-            if (winner == -1) return;
-            var zdo2 = Zdo;
-            zdo2.Set(Keys.Winner, winner, false);
+            if (winner == Outcome.Open) return;
+            var deskZdo = Zdo;
+            deskZdo.Set(Keys.Winner, winner, false);
             if (winner >= 0)
             {
                 var score = Score;
                 score.TryGetValue(winner, out var had);
                 score[winner] = had + 1;
-                zdo2.Set(Keys.Score, Core.Roster.WriteScore(score));
-                zdo2.Set(Keys.MatchWinner, Outcome.MatchWinner(score, Rules.WinsNeeded), false);
+                deskZdo.Set(Keys.Score, Core.Roster.WriteScore(score));
+                deskZdo.Set(Keys.MatchWinner, Outcome.MatchWinner(score, Rules.WinsNeeded), false);
             }
             Remember(winner);
             Reward(winner, t);
@@ -1024,7 +1024,7 @@ namespace BattleArena.Gameplay
 
         // ----- presentation -------------------------------------------------
 
-        public static Color ColorOf(int side) => SideColors[((side % 8) + 8) % 8];
+        public static Color ColorOf(int side) => SideColors[((side % Sides.Colors) + Sides.Colors) % Sides.Colors];
         public static string Hex(int side) => side % 8 != 5
             ? $"#{ColorUtility.ToHtmlStringRGB(Color.Lerp(ColorOf(side), Color.white, 0.25f))}"
             : "#9a9a9a";
@@ -1129,7 +1129,7 @@ namespace BattleArena.Gameplay
         public string ResultLine()
         {
             if (Winner == Aborted) return Lang.T("ba_result_aborted");
-            if (Winner == -2) return Lang.T("ba_result_draw");
+            if (Winner == Outcome.Draw) return Lang.T("ba_result_draw");
             if (Winner < 0) return "";
             if (Rules.Rounds > 1 && MatchWinner >= 0) return Lang.T("ba_result_match", ColoredSide(MatchWinner), ScoreText());
             if (Rules.Rounds > 1) return Lang.T("ba_result_round", ColoredSide(Winner), Round, ScoreText());
@@ -1175,24 +1175,24 @@ namespace BattleArena.Gameplay
         {
             if (!Valid || who == null) return;
             if (!MayOperate(OperatorId(who))) { who.Message(MessageHud.MessageType.Center, Lang.T("ba_msg_moderated", ModeratorName)); return; }
-            NView.InvokeRPC("BA_Lever", OperatorId(who));
+            NView.InvokeRPC(Keys.RpcLever, OperatorId(who));
             var look = GetComponent<DeskLook>();
             if (look != null) look.Pull();
         }
 
         public void SendRules(MatchRules r)
         {
-            if (Valid) NView.InvokeRPC("BA_SetRules", r.Pack());
+            if (Valid) NView.InvokeRPC(Keys.RpcSetRules, r.Pack());
         }
 
         public void SendGates(bool open)
         {
-            if (Valid) NView.InvokeRPC("BA_Gates", open);
+            if (Valid) NView.InvokeRPC(Keys.RpcGates, open);
         }
 
         public void SendFieldRadius(float r)
         {
-            if (Valid) NView.InvokeRPC("BA_FieldRadius", r);
+            if (Valid) NView.InvokeRPC(Keys.RpcFieldRadius, r);
         }
 
         public bool LocalNear()

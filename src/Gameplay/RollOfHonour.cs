@@ -46,7 +46,7 @@ namespace BattleArena.Gameplay
             string res;
             if (what == Outcome.Draw.ToString()) res = Lang.T("ba_board_draw");
             else if (what == Desk.Aborted.ToString()) res = Lang.T("ba_board_aborted");
-            else if (what.StartsWith("c:") && int.TryParse(what.Substring(2), out int c) && c >= 0 && c < 8)
+            else if (what.StartsWith("c:") && int.TryParse(what.Substring(2), out int c) && c >= 0 && c < Sides.Colors)
                 res = Lang.T("ba_result_win", "<color=" + Desk.Hex(c) + ">" + Lang.T("ba_color_" + Desk.ColorKeys[c]) + "</color>");
             else res = Lang.T("ba_result_win", what);
             // A mode that does not parse stays 0.

@@ -108,7 +108,7 @@ namespace BattleArena.Gameplay
                 }
                 // a free walker inside the ring, within its height, is pushed out; ghosts pass
                 if (s.What != Standing.Free || !inside || p.y >= rs.Top || p.y <= rs.Base - 3f) continue;
-                if (c is Player && ((Player)c).InGhostMode()) continue;
+                if (c is Player player && player.InGhostMode()) continue;
                 Nudge(c, -rs.Inward(p) * step);
             }
         }
