@@ -15,7 +15,7 @@ namespace BattleArena.Visual
         private float _start = -99f;
         private float _height = 1f;
         private float _radius = 0.5f;
-        private Contender _k;
+        private Contender _contender;
         private Transform _visual;
         private Transform _head;
         private Transform _neck;
@@ -37,7 +37,7 @@ namespace BattleArena.Visual
 
         private void Start()
         {
-            _k = GetComponent<Contender>();
+            _contender = GetComponent<Contender>();
             var anim = GetComponentInChildren<Animator>();
             if (anim != null && anim.runtimeAnimatorController != null)
             {
@@ -132,7 +132,7 @@ namespace BattleArena.Visual
 
         private void LateUpdate()
         {
-            if (_k == null || _visual == null)
+            if (_contender == null || _visual == null)
             {
                 return;
             }
@@ -140,7 +140,7 @@ namespace BattleArena.Visual
             // animator; when neither holds, the animator drives and this only tracks its pose
             // as the new base.
             var u = (Time.time - _start) / Duration(_blow);
-            var downSideways = _k.Status.What == Standing.Down && !HasSleep;
+            var downSideways = _contender.Status.What == Standing.Down && !HasSleep;
             var touching = u >= 0f && u < 1f || downSideways || _lie > 0f;
             // Once a blow and a faint have both ended, one more pass runs with _touched still set
             // so the bones and visual are put back to their bases, and after that it stops.
@@ -198,7 +198,7 @@ namespace BattleArena.Visual
                         break;
                 }
             }
-            var down = _k.Status.What == Standing.Down && !HasSleep;
+            var down = _contender.Status.What == Standing.Down && !HasSleep;
             // The faint blends in at 2.5 per second, so a full fall or getting up takes 0.4
             // seconds.
             _lie = Mathf.MoveTowards(_lie, down ? 1f : 0f, Time.deltaTime * 2.5f);

@@ -8,7 +8,7 @@ namespace BattleArena.Visual
     {
         private static Mesh _mesh;
 
-        private Contender _k;
+        private Contender _contender;
         private Transform _ring;
         private MeshRenderer _renderer;
         private int _side = int.MinValue;
@@ -17,13 +17,13 @@ namespace BattleArena.Visual
         /// Does nothing for a null fighter or on a headless process, so a dedicated server never
         /// builds rings.
         /// </summary>
-        public static void Attach(Contender k)
+        public static void Attach(Contender contender)
         {
-            if (k == null || Jotunn.Managers.GUIManager.IsHeadless())
+            if (contender == null || Jotunn.Managers.GUIManager.IsHeadless())
             {
                 return;
             }
-            k.gameObject.AddComponent<SideRing>()._k = k;
+            contender.gameObject.AddComponent<SideRing>()._contender = contender;
         }
 
         /// <summary>
@@ -54,15 +54,15 @@ namespace BattleArena.Visual
 
         private void LateUpdate()
         {
-            if (_k == null || !_k.Valid)
+            if (_contender == null || !_contender.Valid)
             {
                 return;
             }
-            Status st = _k.Status;
+            Status st = _contender.Status;
             // Shown while fighting, or while calm during a countdown only if this fighter is
             // entered at that desk.
             bool show = Cfg.ShowSideRings.Value && st.Desk != null && (st.What == Standing.Fighting
-                || (st.What == Standing.Calm && st.Desk.Phase == Core.Phase.Countdown && st.Desk.TryEntry(_k.NView.GetZDO().m_uid, out _)));
+                || (st.What == Standing.Calm && st.Desk.Phase == Core.Phase.Countdown && st.Desk.TryEntry(_contender.NView.GetZDO().m_uid, out _)));
             if (!show)
             {
                 // Hidden rather than destroyed, so the ring object is built at most once per
@@ -81,7 +81,7 @@ namespace BattleArena.Visual
             }
             // Fighter radius plus a margin, so the ring sits just outside the body: radius 0.5
             // gives a ring of 0.7.
-            float radius = _k.Character.GetRadius() + 0.2f;
+            float radius = _contender.Character.GetRadius() + 0.2f;
             _ring.position = transform.position + Vector3.up * 0.06f;
             // World rotation is reset each frame so the ring stays flat while the fighter turns.
             _ring.rotation = Quaternion.identity;

@@ -248,7 +248,7 @@ namespace BattleArena.Visual
         private void Start()
         {
             _gen = GetComponent<ArenaShieldGen>();
-            _crystal = Enumerable.Where(GetComponentsInChildren<Renderer>(true), r => r.transform.name.StartsWith("crystal")).ToArray();
+            _crystal = GetComponentsInChildren<Renderer>(true).Where(r => r.transform.name.StartsWith("crystal")).ToArray();
             if (_crystal.Length > 0)
             {
                 // Per-instance emission so one shield's flare does not paint its neighbours.
