@@ -20,10 +20,10 @@ namespace BattleArena.Api
         /// </summary>
         public const int Version = 1;
 
-        public static Component NearestDesk(Vector3 at) => global::BattleArena.Gameplay.Desk.Nearest(at);
+        public static Component NearestDesk(Vector3 at) => Desk.Nearest(at);
 
         public static List<Component> AllDesks()
-            => global::BattleArena.Gameplay.Desk.All.Where(d => d != null && d.Valid).Cast<Component>().ToList();
+            => Desk.All.Where(d => d != null && d.Valid).Cast<Component>().ToList();
 
         /// <summary>Desk → "Idle" | "Countdown" | "Fight" | "Result", or "" for anything not ours.</summary>
         public static string PhaseOf(Component desk) => As(desk)?.Phase.ToString() ?? "";

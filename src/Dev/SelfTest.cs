@@ -27,8 +27,8 @@ namespace BattleArena.Dev
 
         public static void TryStart(GameObject host)
         {
-            var flag = Environment.GetEnvironmentVariable("BATTLE_SELFTEST");
-            if (string.IsNullOrEmpty(flag)) return;
+            var folder = Environment.GetEnvironmentVariable("BATTLE_SELFTEST");
+            if (string.IsNullOrEmpty(folder)) return;
             Application.runInBackground = true;
             // The harness keeps its worlds apart from the real ones: in its own
             // save folder.
@@ -50,8 +50,8 @@ namespace BattleArena.Dev
             }
             // Unless photos are wanted, textures load at half size.
             if (!Flag("PHOTO")) QualitySettings.globalTextureMipmapLimit = 1;
-            var go = host.AddComponent<SelfTest>();
-            go._out = flag;
+            var test = host.AddComponent<SelfTest>();
+            test._out = folder;
         }
 
         static bool Flag(string name) => (Environment.GetEnvironmentVariable("BATTLE_SELFTEST_" + name) ?? "") == "1";
@@ -323,11 +323,11 @@ namespace BattleArena.Dev
             {
                 var src = cam.GetComponent<CameraEffects>();
                 var pp = src != null ? typeof(CameraEffects).GetField("m_postProcessing", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(src) : null;
-                var prop = pp?.GetType().GetField("profile")?.GetValue(pp) ?? pp?.GetType().GetProperty("profile")?.GetValue(pp);
-                if (prop == null) return;
+                var profile = pp?.GetType().GetField("profile")?.GetValue(pp) ?? pp?.GetType().GetProperty("profile")?.GetValue(pp);
+                if (profile == null) return;
                 foreach (var name in new[] { "motionBlur", "depthOfField" })
                 {
-                    var setting = prop.GetType().GetField(name)?.GetValue(prop);
+                    var setting = profile.GetType().GetField(name)?.GetValue(profile);
                     setting?.GetType().GetProperty("enabled")?.SetValue(setting, false);
                 }
             }
@@ -599,9 +599,9 @@ namespace BattleArena.Dev
         System.Collections.IEnumerator MaterialsScene()
         {
             _report.Add("== MATERIALS");
-            var missing = BattleArena.Core.ArenaPieces.All.Count(p => ZNetScene.instance.GetPrefab(p.Prefab) == null);
-            Check(missing == 0, $"MATERIALS all {BattleArena.Core.ArenaPieces.All.Count} pieces registered ({missing} missing)");
-            var free = BattleArena.Core.ArenaPieces.All.Count(p => ZNetScene.instance.GetPrefab(p.Prefab)?.GetComponent<Piece>()?.m_resources?.Length == 0);
+            var missing = ArenaPieces.All.Count(p => ZNetScene.instance.GetPrefab(p.Prefab) == null);
+            Check(missing == 0, $"MATERIALS all {ArenaPieces.All.Count} pieces registered ({missing} missing)");
+            var free = ArenaPieces.All.Count(p => ZNetScene.instance.GetPrefab(p.Prefab)?.GetComponent<Piece>()?.m_resources?.Length == 0);
             Check(free == 0, $"MATERIALS every piece has a cost ({free} without)");
             var cost = ZNetScene.instance.GetPrefab("ba_gate_s_marble")?.GetComponent<Piece>();
             Note("marble gate cost: " + (cost != null ? string.Join(", ", cost.m_resources.Select(r => r.m_resItem.name + " " + r.m_amount)) : "-")
@@ -612,10 +612,10 @@ namespace BattleArena.Dev
             var c = _stage;
             // One material per row, the same subset in each, so the rows can be
             // compared one against another in one picture.
-            var mats = BattleArena.Core.ArenaPieces.Materials;
+            var mats = ArenaPieces.Materials;
             for (var m = 0; m < mats.Length; m++)
             {
-                string Tok(string b) => BattleArena.Core.ArenaPieces.All.FirstOrDefault(p => p.BaseToken == b && p.Material == mats[m])?.Prefab;
+                string Tok(string b) => ArenaPieces.All.FirstOrDefault(p => p.BaseToken == b && p.Material == mats[m])?.Prefab;
                 var z = -16f + m * 8f;
                 var x = -18f;
                 foreach (var baseName in new[] { "ba_desk", "ba_banner", "ba_gate_s", "ba_barrier_tall", "ba_barrier", "ba_board", "ba_bench_back", "ba_ring_tall_8" })
@@ -671,8 +671,7 @@ namespace BattleArena.Dev
             // --- the lever still stops it, any time
             d.PullLever(p);
             yield return StartCoroutine(WaitFor(() => d.Phase == Phase.Result, 5));
-            // After a lever stop, Winner is expected to be -3.
-            Check(d.Winner == -3, "MODERATOR the lever stops it again");
+            Check(d.Winner == Desk.Aborted, "MODERATOR the lever stops it again");
             yield return StartCoroutine(WaitFor(() => d.Phase == Phase.Idle, 80));
 
             // --- starting only when a player is ready
@@ -682,7 +681,7 @@ namespace BattleArena.Dev
             yield return StartCoroutine(WaitFor(() => d.WaitingFor.Length > 0, 3));
             Check(d.WaitingFor.Length > 0 && d.WaitingForName == p.GetPlayerName(), "MODERATOR waiting for the starter: " + Flat(d.StatusLine()));
             yield return new WaitForSecondsRealtime(3);
-            Check((int)d.Phase == (int)Phase.Idle && d.StartAt == 0, "MODERATOR nothing happens while he stays outside");
+            Check(d.Phase == Phase.Idle && d.StartAt == 0, "MODERATOR nothing happens while he stays outside");
             Stand(p, red.transform.position + new Vector3(-1, 0, 1));
             yield return StartCoroutine(WaitFor(() => d.StartAt != 0, 5));
             Check(d.StartAt != 0 && d.WaitingFor.Length == 0, $"MODERATOR he stepped into the room: the count runs ({d.StartIn:0.0} s)");
@@ -715,7 +714,7 @@ namespace BattleArena.Dev
             Check(d.Phase == Phase.Countdown || d.Phase == Phase.Fight, "MODERATOR the NPC's timer starts the fight: " + ArenaApi.PhaseOf(desk));
             ArenaApi.StartNow(desk, npc);
             yield return StartCoroutine(WaitFor(() => d.Phase == Phase.Result, 5));
-            Check(d.Winner == -3, "MODERATOR and its lever stops it");
+            Check(d.Winner == Desk.Aborted, "MODERATOR and its lever stops it");
             ArenaApi.ReleaseModeration(desk, npc);
             yield return StartCoroutine(WaitFor(() => d.ModeratorId == 0, 3));
             Check(d.ModeratorId == 0, "MODERATOR the NPC gives the desk up");
@@ -1596,12 +1595,12 @@ namespace BattleArena.Dev
             Stand(p, red.transform.position);
             yield return new WaitForSecondsRealtime(2);
 
-            var skill = p.GetSkills().GetSkill(BattleArena.Gameplay.Experience.Skill);
+            var skill = p.GetSkills().GetSkill(Experience.Skill);
             // The accumulator is read as hundredths of a level, so level 3 with 50 accumulated
             // reads 3.50.
             var skillBefore = skill.m_level + skill.m_accumulator / 100f;
             var boarBefore = boar.m_nview.GetZDO().GetFloat("pr_xp".GetStableHashCode(), 0f);
-            var totalBefore = BattleArena.Gameplay.Experience.Total;
+            var totalBefore = Experience.Total;
             d.PullLever(p);
             yield return StartCoroutine(WaitFor(() => d.Phase == Phase.Fight, 25));
             // After a while, heavy blows land on the boar until the fight ends.
@@ -1622,10 +1621,10 @@ namespace BattleArena.Dev
             // taken.
             yield return new WaitForSecondsRealtime(2);   // the growth is read when the result lands
 
-            skill = p.GetSkills().GetSkill(BattleArena.Gameplay.Experience.Skill);
+            skill = p.GetSkills().GetSkill(Experience.Skill);
             var skillAfter = skill.m_level + skill.m_accumulator / 100f;
             var boarAfter = boar != null ? boar.m_nview.GetZDO().GetFloat("pr_xp".GetStableHashCode(), 0f) : -1f;
-            Note($"experience handed on {BattleArena.Gameplay.Experience.Total - totalBefore:0.0} · Holmgang {skillBefore:0.00} -> {skillAfter:0.00} (level {skill.m_level}) · boar growth {boarBefore:0.0} -> {boarAfter:0.0}");
+            Note($"experience handed on {Experience.Total - totalBefore:0.0} · Holmgang {skillBefore:0.00} -> {skillAfter:0.00} (level {skill.m_level}) · boar growth {boarBefore:0.0} -> {boarAfter:0.0}");
             Check(d.Winner == 0, "XP the player's side wins: " + Flat(d.ResultLine()));
             Check(skillAfter > skillBefore, "XP the player's Holmgang skill rose");
             Check(boarAfter > boarBefore, "XP the tame boar's own growth (Pig Riding) rose for taking part");
@@ -1634,9 +1633,9 @@ namespace BattleArena.Dev
             var gains = new List<float>();
             for (var i = 0; i < 8; i++)
             {
-                var before = BattleArena.Gameplay.Experience.Total;
-                BattleArena.Gameplay.Experience.Receive(p, 20f);
-                gains.Add(BattleArena.Gameplay.Experience.Total - before);
+                var before = Experience.Total;
+                Experience.Receive(p, 20f);
+                gains.Add(Experience.Total - before);
             }
             Note("eight gifts of 20 points: " + string.Join(", ", gains.Select(g => g.ToString("0.0"))));
             // Eight equal gifts of 20. The last must yield under half of the first.
@@ -1701,7 +1700,7 @@ namespace BattleArena.Dev
             // bets: enough to afford them, then the betting window itself, then one
             // bet that goes through and one that does not
             p.GetInventory().AddItem("Coins", 300, 1, 0, 0, "", false, false);
-            var coins0 = p.GetInventory().CountItems(BattleArena.Gameplay.Desk.CoinName, -1, true);
+            var coins0 = p.GetInventory().CountItems(Desk.CoinName, -1, true);
             float bs = Cfg.BetSeconds.Value;
             // A 14 s betting window, restored once the fight starts. The countdown must stretch to
             // at least 13.9 s to hold it.
@@ -1723,7 +1722,7 @@ namespace BattleArena.Dev
             // The second is on another side and must be refused.
             bool ok = d.PlaceBet(p, who0, 100, out var note), ok2 = d.PlaceBet(p, who1, 50, out var note2);
             yield return new WaitForSecondsRealtime(1);
-            var coins1 = p.GetInventory().CountItems(BattleArena.Gameplay.Desk.CoinName, -1, true);
+            var coins1 = p.GetInventory().CountItems(Desk.CoinName, -1, true);
             Note($"bets: first {ok} ({note}), second {ok2} ({Flat(note2)}), coins {coins0} -> {coins1}, pot {d.Pot}, board: {Flat(board.GetHoverText())}");
             Check(ok && !ok2 && coins1 == coins0 - 100 && d.Pot == 100 && d.Bets.Count == 1, "CHAMBERS one bet of 100 on the wolf; a second side is refused");
             yield return StartCoroutine(LookAtStage("betboard", 180, 4.5f, 1.6f, board.transform.position + Vector3.up * 1.4f));
@@ -1747,7 +1746,7 @@ namespace BattleArena.Dev
                 yield return null;
             }
             Note($"bringing them down after {d.PhaseSeconds:0.0} s of the fight ({d.Phase})");
-            var got0 = BattleArena.Gameplay.Desk.Received;
+            var got0 = Desk.Received;
             var until2 = Time.realtimeSinceStartup + 25;
             while (d.Phase == Phase.Fight && Time.realtimeSinceStartup < until2)
             {
@@ -1765,10 +1764,10 @@ namespace BattleArena.Dev
             }
             yield return StartCoroutine(WaitFor(() => d.Phase == Phase.Result, 10));
             Check(d.Winner == who0, "CHAMBERS the wolf wins its free-for-all: " + Flat(d.ResultLine()));
-            yield return StartCoroutine(WaitFor(() => BattleArena.Gameplay.Desk.Received > got0, 12));
+            yield return StartCoroutine(WaitFor(() => Desk.Received > got0, 12));
             yield return new WaitForSecondsRealtime(1);
-            int paid = BattleArena.Gameplay.Desk.Received - got0;
-            var coins2 = p.GetInventory().CountItems(BattleArena.Gameplay.Desk.CoinName, -1, true);
+            int paid = Desk.Received - got0;
+            var coins2 = p.GetInventory().CountItems(Desk.CoinName, -1, true);
             Note($"paid {paid} coins, coins {coins1} -> {coins2}, owed now {d.OwedTo(p.GetPlayerID())} · board: {Flat(board.GetHoverText())}");
             // A winning bet of 100 must return between 101 and 140. The coins must reach the
             // inventory in full, and nothing may stay owed.
@@ -1850,7 +1849,7 @@ namespace BattleArena.Dev
             // A closer look from just outside the ring.
             yield return StartCoroutine(LookAtStage("shield_ring_near", 200, 9, 2.5f, c + new Vector3(0, 2, -12)));
 
-            var before2 = BattleArena.Gameplay.ShieldPatches.Stopped;
+            var before2 = ShieldPatches.Stopped;
             var ch = ShieldNet.RingCharge(d);
             var proj = ObjectDB.instance.GetItemPrefab("ArrowWood")?.GetComponent<ItemDrop>();
             var arrow = proj?.m_itemData.m_shared.m_attack.m_attackProjectile;
@@ -1865,8 +1864,8 @@ namespace BattleArena.Dev
                 var dmg = new HitData(); dmg.m_damage.m_pierce = 30;
                 pr.Setup(p, Vector3.forward * 40, 10, dmg, null, proj.m_itemData);
             }
-            yield return StartCoroutine(WaitFor(() => BattleArena.Gameplay.ShieldPatches.Stopped > before2, 3));
-            Check(BattleArena.Gameplay.ShieldPatches.Stopped > before2 && ShieldNet.RingCharge(d) < ch, $"SHIELDS an arrow from outside is stopped by the ring (stopped {BattleArena.Gameplay.ShieldPatches.Stopped - before2}, charge {ch:0} -> {ShieldNet.RingCharge(d):0.0})");
+            yield return StartCoroutine(WaitFor(() => ShieldPatches.Stopped > before2, 3));
+            Check(ShieldPatches.Stopped > before2 && ShieldNet.RingCharge(d) < ch, $"SHIELDS an arrow from outside is stopped by the ring (stopped {ShieldPatches.Stopped - before2}, charge {ch:0} -> {ShieldNet.RingCharge(d):0.0})");
 
             // The onlooker: a player inside the ring during the fight is pushed
             // to its edge.
