@@ -58,7 +58,7 @@ public class FighterBoard : MonoBehaviour
         root.anchorMin = root.anchorMax = new Vector2(1f, 0.5f);
         root.pivot = new Vector2(1f, 0.5f);
         root.anchoredPosition = new Vector2(-20f, 60f);
-        root.sizeDelta = new Vector2(Width, 20 * RowH);
+        root.sizeDelta = new Vector2(Width, MaxRows * RowH);
 
         for (var i = 0; i < MaxRows; i++)
         {

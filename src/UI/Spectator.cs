@@ -377,9 +377,9 @@ public class Spectator : MonoBehaviour
             ? $"<color={Desk.Hex(Arena.Of(_target).Side)}>{_target.GetHoverName()}</color>" : "–";
         // The localisation key comes from the mode name, for example "ba_view_overview".
         var view = Lang.T("ba_view_" + _mode.ToString().ToLowerInvariant());
-        var k = Cfg.SpectateKey.Value.ToString();
+        var key = Cfg.SpectateKey.Value.ToString();
         _hint.text = (_ghost ? Lang.T("ba_ghost") + "\n" : "")
-            + Lang.T("ba_spectate_line", view, who) + "\n<size=80%>" + Lang.T("ba_spectate_keys", k) + "</size>";
+            + Lang.T("ba_spectate_line", view, who) + "\n<size=80%>" + Lang.T("ba_spectate_keys", key) + "</size>";
     }
 
     private void OnDestroy()
