@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace BattleArena.Core
 {
@@ -96,11 +98,11 @@ namespace BattleArena.Core
         public const float RingGateHeight = 3.2f;
 
         // Every (prefab, material) pair.
-        public static readonly System.Collections.Generic.List<PieceInfo> All = new System.Collections.Generic.List<PieceInfo>();
+        public static readonly List<PieceInfo> All = new List<PieceInfo>();
 
         // One entry per family, as first registered. Everything else is
         // stamped from it, so adding a material can never leave a piece behind.
-        public static readonly System.Collections.Generic.List<PieceInfo> Bases = new System.Collections.Generic.List<PieceInfo>();
+        public static readonly List<PieceInfo> Bases = new List<PieceInfo>();
 
         static ArenaPieces()
         {
@@ -269,7 +271,7 @@ namespace BattleArena.Core
             // and no merging.
             if (material == baseMaterial) return baseCost;
             string from = ResourceOf(baseMaterial), to = ResourceOf(material);
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             bool replaced = false;
             foreach (var p in RecipeText.Parse(baseCost))
             {
@@ -288,9 +290,8 @@ namespace BattleArena.Core
             // Ingredients are grouped by name in the order they first appear, and their amounts
             // are summed. Every part was built as "name:int" just above, so int.Parse sees only
             // numbers written here.
-            return string.Join(",", System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.GroupBy(parts, p => p.Split(':')[0]),
-                g => g.Key + ":" + System.Linq.Enumerable.Sum(g, p => int.Parse(p.Split(':')[1]))));
+            return string.Join(",", parts.GroupBy(p => p.Split(':')[0])
+                .Select(g => g.Key + ":" + g.Sum(p => int.Parse(p.Split(':')[1]))));
         }
 
         // A stone piece built at any named station other than the forge comes

@@ -36,10 +36,9 @@ namespace BattleArena.Core
         public static int MatchWinner(IDictionary<int, int> score, int winsNeeded)
         {
             // Returns the first side, in the dictionary's order, that has reached the win count.
-            // The -1 returned otherwise equals Open.
             foreach (var kv in score)
                 if (kv.Value >= winsNeeded) return kv.Key;
-            return -1;
+            return Open;
         }
     }
 }

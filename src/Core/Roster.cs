@@ -27,8 +27,8 @@ namespace BattleArena.Core
 
         public static List<RosterEntry> Read(string s)
         {
-            var outL = new List<RosterEntry>();
-            if (string.IsNullOrEmpty(s)) return outL;
+            var list = new List<RosterEntry>();
+            if (string.IsNullOrEmpty(s)) return list;
             foreach (var part in s.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var f = part.Split(':');
@@ -43,9 +43,9 @@ namespace BattleArena.Core
                 float.TryParse(f[5], NumberStyles.Float, CultureInfo.InvariantCulture, out var y);
                 float.TryParse(f[6], NumberStyles.Float, CultureInfo.InvariantCulture, out var z);
                 // Anything other than exactly "1" reads as not a player.
-                outL.Add(new RosterEntry { User = user, Id = id, Side = side, IsPlayer = f[3] == "1", HomeX = x, HomeY = y, HomeZ = z });
+                list.Add(new RosterEntry { User = user, Id = id, Side = side, IsPlayer = f[3] == "1", HomeX = x, HomeY = y, HomeZ = z });
             }
-            return outL;
+            return list;
         }
 
         // Scores are side:wins pairs, ','-separated.

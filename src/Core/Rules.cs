@@ -10,8 +10,8 @@ namespace BattleArena.Core
         // it tolerates being typed by a human.
         public static List<KeyValuePair<string, int>> Parse(string s)
         {
-            var outList = new List<KeyValuePair<string, int>>();
-            if (string.IsNullOrWhiteSpace(s)) return outList;
+            var pairs = new List<KeyValuePair<string, int>>();
+            if (string.IsNullOrWhiteSpace(s)) return pairs;
 
             foreach (var raw in s.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -25,9 +25,9 @@ namespace BattleArena.Core
                 if (seg.Length > 1 && !int.TryParse(seg[1].Trim(), out amount)) amount = 1;
                 if (amount <= 0) continue;
 
-                outList.Add(new KeyValuePair<string, int>(name, amount));
+                pairs.Add(new KeyValuePair<string, int>(name, amount));
             }
-            return outList;
+            return pairs;
         }
 
         // "name:level" -> the station and its level, which is at least 1.
@@ -171,7 +171,7 @@ namespace BattleArena.Core
         public int Color;
         public bool IsPlayer;
         public string PlayerName;
-        public string Follows;   // the Id this one follows
+        public string Follows;   // the name of the player this one follows
         public bool Alone;
         public string Room;
         public bool Carries;

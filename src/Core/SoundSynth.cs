@@ -53,7 +53,7 @@ namespace BattleArena.Core
                     double wow = 0.004 * Math.Sin(Tau * 5.2 * t) * Math.Min(1, t / 0.6);
                     // Phase is accumulated rather than computed from t, so the bending pitch stays
                     // continuous.
-                    phase += 2 * Math.PI * 98.0 * (1 + sharp + wow) / rate;
+                    phase += Tau * 98.0 * (1 + sharp + wow) / rate;
                     double tone = 0;
                     // Higher partials get a steeper envelope exponent, so the tone brightens as it
                     // swells.
@@ -86,8 +86,8 @@ namespace BattleArena.Core
                 {
                     double tt = (double)i / rate;
                     // Two inharmonic resonances with a fast bite at the start, stone-struck.
-                    double ring = Math.Exp(-tt / 0.006) * Math.Sin(2 * Math.PI * 2200 * tt)
-                                + 0.6 * Math.Exp(-tt / 0.004) * Math.Sin(2 * Math.PI * 3500 * tt);
+                    double ring = Math.Exp(-tt / 0.006) * Math.Sin(Tau * 2200 * tt)
+                                + 0.6 * Math.Exp(-tt / 0.004) * Math.Sin(Tau * 3500 * tt);
                     double bite = tt < 0.0015 ? rng.NextDouble() * 2 - 1 : 0;
                     d[i0 + i] += (float)(amp * (0.6 * ring + 0.5 * bite));
                 }
@@ -102,7 +102,7 @@ namespace BattleArena.Core
                 n += (rng.NextDouble() * 2 - 1 - n) * 0.05;
                 // 0.3 s fade in and out; the scrape is amplitude-modulated at 17 Hz.
                 double env = Math.Min(1, tt / 0.3) * Math.Min(1, (len - tt) / 0.3);
-                d[i] += (float)(0.5 * n * env * (0.6 + 0.4 * Math.Sin(2 * Math.PI * 17 * tt)));
+                d[i] += (float)(0.5 * n * env * (0.6 + 0.4 * Math.Sin(Tau * 17 * tt)));
             }
             return Normalize(d, 0.7f);
         }
@@ -147,8 +147,8 @@ namespace BattleArena.Core
             for (int i = 0; i < d.Length; i++)
             {
                 double t = (double)i / rate;
-                double ring = Math.Exp(-t / 0.03) * Math.Sin(2 * Math.PI * 780 * t)
-                            + 0.5 * Math.Exp(-t / 0.015) * Math.Sin(2 * Math.PI * 1930 * t);
+                double ring = Math.Exp(-t / 0.03) * Math.Sin(Tau * 780 * t)
+                            + 0.5 * Math.Exp(-t / 0.015) * Math.Sin(Tau * 1930 * t);
                 // The first 2 ms of noise gives the strike its attack.
                 if (t < 0.002) ring += rng.NextDouble() * 2 - 1;
                 d[i] = (float)ring;

@@ -44,7 +44,7 @@ namespace BattleArena.Core
 
         /// <summary>Experience multiplier: grows with bettors and, at half weight, with onlookers.</summary>
         public static float XpBoost(int bettors, int onlookers)
-            => 1f + Math.Min(1f, 0.10f * Math.Max(0, bettors) + 0.05f * Math.Max(0, onlookers));
+            => 1f + Math.Min(MaxXpBoost, 0.10f * Math.Max(0, bettors) + 0.05f * Math.Max(0, onlookers));
 
         /// <summary>
         /// The payout table. A refund, or no winner, returns every stake. Otherwise the pool is
