@@ -76,17 +76,17 @@ namespace BattleArena
                 // and keeps its own text.
                 if (p.Prefab == p.BaseToken) continue;
                 // Array.Find returns the default tuple when no entry matches, so a material
-                // missing from MaterialNames leaves Item2 and Item3 null. Concatenating null adds
+                // missing from MaterialNames leaves its en and de null. Concatenating null adds
                 // nothing, which gives a name like "Ring wall ()".
-                var m = Array.Find(MaterialNames, x => x.Item1 == p.Material);
+                var m = Array.Find(MaterialNames, x => x.material == p.Material);
                 // The materialled name only exists when the base token already has a text. This
                 // includes the ring tokens generated above, which is why this loop must run after
                 // them. Without a base text no name is written for the prefab. When one is
                 // written, it replaces any entry the fixed table had under the same prefab token.
-                if (en.TryGetValue(p.BaseToken, out var baseEn)) en[p.Prefab] = baseEn + " (" + m.Item2 + ")";
+                if (en.TryGetValue(p.BaseToken, out var baseEn)) en[p.Prefab] = baseEn + " (" + m.en + ")";
                 // The German name is looked up on its own. A base token present in only one
                 // language gets a materialled name in that language only.
-                if (de.TryGetValue(p.BaseToken, out var baseDe)) de[p.Prefab] = baseDe + " (" + m.Item3 + ")";
+                if (de.TryGetValue(p.BaseToken, out var baseDe)) de[p.Prefab] = baseDe + " (" + m.de + ")";
                 // The description is copied unchanged. The material shows only in the name, not in
                 // the description.
                 if (en.TryGetValue(p.BaseToken + "_desc", out var baseEnDesc)) en[p.Prefab + "_desc"] = baseEnDesc;
@@ -426,7 +426,7 @@ namespace BattleArena
         /// The materials a piece can carry in its token, with their English and German names
         /// that go in brackets after the name of the base piece.
         /// </summary>
-        private static readonly (string, string, string)[] MaterialNames =
+        private static readonly (string material, string en, string de)[] MaterialNames =
         {
             ("wood", "wood", "Holz"),
             ("darkwood", "dark wood", "Dunkelholz"),
